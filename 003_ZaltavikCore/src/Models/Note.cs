@@ -107,17 +107,6 @@ public sealed class Note
             : relativePath;
 }
 
-/// <summary>Which tree a note lives in — always exactly one.</summary>
-public enum NoteArea
-{
-    /// <summary>Loose snippets and notes — the default place a new note lands.</summary>
-    Snippets,
-    /// <summary>Project notes, under <c>projects/{project}/{topic}/{note}</c>.</summary>
-    Projects,
-    /// <summary>Vault notes.</summary>
-    Vault
-}
-
 /// <summary>
 /// The one place notes know their own area: folder names, and deriving it from
 /// a note that was already read.

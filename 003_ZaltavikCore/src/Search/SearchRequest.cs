@@ -77,15 +77,6 @@ public enum SearchMatch
     NoTerms
 }
 
-public enum SearchFilterKind
-{
-    Tag,
-    Folder,
-    Title,
-    Field,
-    Status
-}
-
 public enum SearchTermMode
 {
     All,

@@ -1,11 +1,6 @@
 namespace Zaltavik.Core.Markdown.Editing;
 
 /// <summary>
-/// NoteLinkTitle is the "[[" form and NoteLinkPath is the part after "](".
-/// </summary>
-public enum CompletionKind { Slash, FenceLanguage, NoteLinkPath, NoteLinkTitle }
-
-/// <summary>
 /// Start is the absolute offset where the replaced text begins; Query is the text from there up to
 /// the caret.
 /// </summary>
