@@ -63,14 +63,14 @@ public sealed class ClipboardNoteService
         {
             NoteService projects = _projectNoteService
                 ?? throw new InvalidOperationException("Projects are not available.");
-            return await projects.CreateAsync(folderPath, noteTitle, template, body: text, cancellationToken);
+            return await projects.CreateAsync(folderPath, noteTitle, template, initialContent: text, cancellationToken);
         }
 
         if (toVault)
         {
             VaultNoteService vault = _vaultNoteService
                 ?? throw new InvalidOperationException("The vault is not available.");
-            Note note = await vault.CreateAsync(folderPath, noteTitle, template, body: text, cancellationToken);
+            Note note = await vault.CreateAsync(folderPath, noteTitle, template, initialContent: text, cancellationToken);
             // Updated only after the create succeeds, so a failed save keeps the previous return
             // target.
             LastFolderPath = AreaPathResolver.Normalize(folderPath);
@@ -78,7 +78,7 @@ public sealed class ClipboardNoteService
             return note;
         }
 
-        Note plain = await _noteService.CreateAsync(folderPath, noteTitle, template, body: text, cancellationToken);
+        Note plain = await _noteService.CreateAsync(folderPath, noteTitle, template, initialContent: text, cancellationToken);
         LastFolderPath = AreaPathResolver.Normalize(folderPath);
         LastSaveWasToVault = false;
         return plain;

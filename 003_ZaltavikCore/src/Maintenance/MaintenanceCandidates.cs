@@ -206,7 +206,7 @@ public static class MaintenanceCandidates
         // project or a scrap.
         if (allNotes.Any(other => !other.IsVault && other.RelativePath is { } linked
                 && (!other.IsProject || !linked.Equals(path, StringComparison.OrdinalIgnoreCase))
-                && AreaLinkRewriter.LinksTo(other.Content, linked, other.IsProject ? NoteArea.Projects : NoteArea.Scraps, path, NoteArea.Projects)))
+                && AreaLinkRewriter.LinksTo(other.Content, linked, other.IsProject ? NoteArea.Projects : NoteArea.Snippets, path, NoteArea.Projects)))
             warnings |= MaintenanceWarning.LinkedFrom;
         // Open tasks are flagged only when some task is unfinished. Content with no tasks adds no
         // warning.

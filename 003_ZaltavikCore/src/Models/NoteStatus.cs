@@ -112,9 +112,9 @@ public static class NoteStatus
     // caller supplies now.
     public static int? StaleDays(Note note, DateTime now, int thresholdDays)
     {
-        // Ready, Out and Obsolete are never stale; a threshold of zero or less turns the check
+        // Done, Out and Obsolete are never stale; a threshold of zero or less turns the check
         // off.
-        if (thresholdDays <= 0 || Get(note) is DocumentStatus.Ready or DocumentStatus.Out or DocumentStatus.Obsolete)
+        if (thresholdDays <= 0 || Get(note) is DocumentStatus.Done or DocumentStatus.Out or DocumentStatus.Obsolete)
             return null;
 
         var changed = note.Updated ?? note.Created;

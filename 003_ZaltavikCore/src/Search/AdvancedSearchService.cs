@@ -164,7 +164,7 @@ public sealed class AdvancedSearchService
 
             yield return new Hit(
                 new AdvancedSearchResult(
-                    new SearchResult(evaluation.Rank, indexed.Note, Clipboard: null),
+                    new SearchResult(evaluation.Rank, indexed.Note, ClipboardItem: null),
                     evaluation.MatchedIn,
                     Snippet(indexed.Note.Content, indexed.Content, query.Terms)),
                 evaluation.TermsFound,

@@ -55,6 +55,9 @@ public sealed class AdvancedSearchCriteria
     /// <summary>The last date to include.</summary>
     public DateTime? To { get; init; }
 
+    /// <summary>Whether <see cref="From"/> or <see cref="To"/> is set.</summary>
+    public bool HasDateRange => From is not null || To is not null;
+
     /// <summary>Whether closed documents are included.</summary>
     public bool IncludeClosed { get; init; }
 

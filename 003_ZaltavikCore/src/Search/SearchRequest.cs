@@ -29,6 +29,8 @@ public enum SearchScope
 [Flags]
 public enum SearchIn
 {
+    None = 0,
+
     /// <summary>
     /// Flags that combine; All must list every field.
     /// </summary>
