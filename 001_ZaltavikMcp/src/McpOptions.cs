@@ -10,7 +10,7 @@ using Zaltavik.Core.Settings;
 /// folder when not given.
 /// </summary>
 public sealed record McpOptions(
-    string RootOverride,
+    string? RootOverride,
     string SettingsPath,
     string? LogPath = null,
     string? BackupPath = null)
@@ -62,7 +62,7 @@ public sealed record McpOptions(
             }
         }
 
-        // RootOverride stays null when --root is absent, despite the non-nullable parameter.
+        // RootOverride stays null when --root is absent.
         return new McpOptions(rootOverride, settingsPath, logPath, backupPath);
     }
 }

@@ -31,7 +31,7 @@ builder.Services
     {
         filters.AddCallToolFilter(next => async (request, cancellationToken) =>
         {
-            // Remember which assistant is talking, so notes it saves are signed with it (Models/NoteAuthor.cs).
+            // Remember which assistant is talking, so notes it saves are signed with it (McpAuthor.cs).
             context.Author.SetClient(request.Server?.ClientInfo?.Name);
 
             var arguments = request.Params?.Arguments;

@@ -54,7 +54,7 @@ public sealed class CreateNoteTools
         // Without a kind the area must be given, so the model cannot default into an area by
         // silence.
         if (kind_ is null)
-            session.RequireAreaGiven(area, allowProject: false);
+            session.RequireAreaGiven(area, evenWithoutFocus: false);
         // RequireProject fails when no project is focused, so a project document never lands in
         // snippets.
         var services = inProjects ? session.RequireProject() : snippets;
@@ -71,7 +71,7 @@ public sealed class CreateNoteTools
         // ValidateTitle returns the normalised title, which is used from here on, including for
         // the secret check.
         title = NoteInput.ValidateTitle(title);
-        NoteInput.ValidateText(content, required: true);
+        NoteInput.ValidateText(content, startsTheNote: true);
         // Spaces are encoded before the secret check so the check sees the text as it will be
         // saved.
         content = NoteInput.EncodeLinkSpaces(content);
@@ -151,9 +151,9 @@ public sealed class CreateNoteTools
             if (!note.Tags.Contains(t, StringComparer.CurrentCultureIgnoreCase))
                 note.Tags.Add(t);
 
-        // overwrite:false keeps an existing file untouched; only file access errors are turned
+        // overwriteExternalChanges: false keeps a file changed elsewhere untouched; only file access errors are turned
         // into a tool message, other exceptions pass through.
-        try { await services.Repository.SaveAsync(note, overwrite: false, cancellationToken); }
+        try { await services.Repository.SaveAsync(note, overwriteExternalChanges: false, cancellationToken); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         { throw new McpException("The item could not be saved (file access problem). Nothing was saved."); }
         // The index and audit are updated only after a successful save, so a failed save leaves
@@ -294,7 +294,7 @@ public sealed class CreateNoteTools
         var kind_ = DocumentKindInput.Parse(kind);
         bool inProjects = McpSession.ParseArea(area) == "projects" || (kind_ is not null && string.IsNullOrWhiteSpace(area));
         if (kind_ is null)
-            session.RequireAreaGiven(area, allowProject: false);
+            session.RequireAreaGiven(area, evenWithoutFocus: false);
         var services = inProjects ? session.RequireProject() : snippets;
         string folderPath;
         // Only a named template without folder or kind skips folder resolution, so a template can

@@ -86,6 +86,6 @@ public static class DocumentKindInput
         var enabled = ProjectKinds.Enabled(info);
         return enabled.Count == 0
             ? "none (the project has no document kinds)."
-            : string.Join("; ", enabled.Select(x => $"{DocumentKinds.Key(x.Kind)} (folder {x.FolderPath}: {DocumentKinds.Purpose(x.Kind)})")) + ".";
+            : string.Join("; ", enabled.Select(x => $"{DocumentKinds.Key(x.Kind)} (folder {x.Folder}: {DocumentKinds.Purpose(x.Kind)})")) + ".";
     }
 }

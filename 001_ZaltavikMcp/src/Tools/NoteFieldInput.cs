@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Zaltavik.Core.Folders;
 using Zaltavik.Core.Models;
 using Zaltavik.Core.Settings;
 
@@ -57,7 +56,7 @@ public static class NoteFieldInput
             {
                 case FieldType.Secret:
                     throw new ModelContextProtocol.McpException($"Field '{existing}' holds secrets and is never available.");
-                case FieldType.Options:
+                case FieldType.Choice:
                     // The stored option spelling is written, not the model's, so "DONE" becomes
                     // "Done" if that is the declared option.
                     var option = definition.Options.FirstOrDefault(o =>
