@@ -1,6 +1,7 @@
 namespace Zaltavik.Mcp;
 
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -17,7 +18,7 @@ public sealed class NoteBackup
     /// <summary>Copy the note's current bytes; the oldest copies of that note go past the cap.</summary>
     public void Save(string workspaceId, string relativePath, string noteFile)
     {
-        var dir = Path.Combine(_folder, Slug(workspaceId), Slug(relativePath) + "-" + Hash(relativePath));
+        var dir = FolderOf(workspaceId, relativePath);
         Directory.CreateDirectory(dir);
 
         // Millisecond stamps sort chronologically by ordinal order, which the pruning below relies
@@ -35,6 +36,28 @@ public sealed class NoteBackup
         foreach (var old in copies.SkipLast(CopiesPerNote))
             File.Delete(old);
     }
+
+    /// <summary>The copies of a note, newest first: their names (the time of the copy) and when they were made.</summary>
+    public IReadOnlyList<(string Id, DateTime? Saved)> List(string workspaceId, string relativePath)
+    {
+        var dir = FolderOf(workspaceId, relativePath);
+        if (!Directory.Exists(dir)) return [];
+        return Directory.GetFiles(dir, "*.md").Select(Path.GetFileNameWithoutExtension).OfType<string>()
+            .OrderByDescending(name => name, StringComparer.Ordinal)
+            .Select(name => (name, DateTime.TryParseExact(name[..Math.Min(name.Length, 18)], "yyyyMMdd-HHmmssfff",
+                CultureInfo.InvariantCulture, DateTimeStyles.None, out var saved) ? saved : (DateTime?)null))
+            .ToList();
+    }
+
+    /// <summary>The text of one copy, or null when the note has no copy of that name.</summary>
+    public string? Read(string workspaceId, string relativePath, string id)
+        // Only a name List gives is read, so the name can never lead out of the note's folder.
+        => List(workspaceId, relativePath).Any(copy => copy.Id == id)
+            ? File.ReadAllText(Path.Combine(FolderOf(workspaceId, relativePath), id + ".md"))
+            : null;
+
+    private string FolderOf(string workspaceId, string relativePath)
+        => Path.Combine(_folder, Slug(workspaceId), Slug(relativePath) + "-" + Hash(relativePath));
 
     private static string Slug(string text)
     {

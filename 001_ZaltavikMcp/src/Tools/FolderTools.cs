@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using ModelContextProtocol;
 using ModelContextProtocol.Server;
 using Zaltavik.Core.Search;
 using Zaltavik.Core.Settings;
@@ -68,5 +69,45 @@ public sealed class FolderTools
                     : $"Only the narrowed focus ({scope.Path}) and the folders below it are listed; the rest of the project cannot be read. Folders can still be created elsewhere in the project (create_folder).",
             folders
         });
+    }
+
+    [McpServerTool(Name = "create_folder", ReadOnly = false, Destructive = false, Idempotent = false)]
+    [Description("Adds a folder to the snippets (area=snippets) or to the focused project (area=projects), also outside a narrowed focus. Needs the user's permission to create items in Zaltavik settings. " +
+                 "Look at list_folders first: add a folder only when none fits, never a duplicate. Missing parent folders are made too.")]
+    public async Task<string> CreateFolder(
+        [Description("Path of the new folder, e.g. SQL/MSSQL.")] string folder,
+        [Description("Required: snippets or projects.")] string? area = null,
+        CancellationToken cancellationToken = default)
+    {
+        var session = await _context.OpenAsync(cancellationToken);
+        var services = session.RequireArea(area);
+        if (!session.Workspace.McpAllowCreate)
+            throw new McpException("Creating items is switched off. The user can allow it in Zaltavik settings (MCP server).");
+        if (session.WriteTag is null)
+            throw new McpException("Creating items needs a tag, and none is set. The user can set it in Zaltavik settings (MCP server).");
+        var path = McpPathGuard.NormalizeFolderPath(folder);
+        if (path.Length == 0)
+            throw new McpException("No folder was given. Name the new folder, e.g. SQL/MSSQL.");
+        // A link on the way could lead outside the area, so such a path is refused like any other.
+        if (McpPathGuard.HasReparsePoint(services.Resolver.Root, path))
+            throw new McpException("Path is not allowed. Only folders inside the area are available; the vault is never accessible.");
+        try
+        {
+            await services.Folders.CreateAsync(path, cancellationToken);
+        }
+        catch (ArgumentException)
+        {
+            throw new McpException("Path is not allowed. Only folders inside the area are available; the vault is never accessible.");
+        }
+        catch (IOException) when (Directory.Exists(services.Resolver.ResolveFolder(path)))
+        {
+            throw new McpException($"The folder '{path}' already exists. Use it (list_folders shows the folders).");
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            throw new McpException("The folder could not be created (file access problem).");
+        }
+        _context.Audit.Write("create_folder", session.WorkspaceName, UpdateNoteTools.LoggedPath(services, path));
+        return ToolOutput.Json(new { created = true, folder = path, area = services.Area, project = services.Project });
     }
 }

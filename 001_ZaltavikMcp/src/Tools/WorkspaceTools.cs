@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Linq;
+using ModelContextProtocol;
 using ModelContextProtocol.Server;
 using Zaltavik.Core.Storage;
 
@@ -95,6 +96,60 @@ public sealed class WorkspaceTools
                 notice = session.Focus.Notice,
                 guidance = session.Focus.Locked ? "The focus is locked in Zaltavik; only the user can change it." : "No focus is locked: choose the project with focus_project (ask the user if it is unclear).",
             },
+        });
+    }
+
+    [McpServerTool(Name = "focus_project", ReadOnly = false, Destructive = false, Idempotent = true), Description(
+        "Chooses the project whose documents area=projects works on (get_workspace lists the projects); an empty project clears the choice. " +
+        "Fails when the user locked the focus in Zaltavik: only the user can change it then. " +
+        "create=true first makes the project when there is none of that name: only when the user asked for a new project, and only if the user allowed creating items.")]
+    public async Task<string> FocusProject(
+        [Description("Project name as listed by get_workspace. Empty to clear the choice.")] string? project = null,
+        [Description("true: make the project if it does not exist yet (only when the user asked for it).")] bool create = false,
+        CancellationToken cancellationToken = default)
+    {
+        var session = await _context.OpenAsync(cancellationToken);
+        var name = project?.Trim();
+        var created = false;
+        // A locked focus makes nothing: ChooseProjectAsync refuses it below with its own words.
+        if (create && !session.Focus.Locked && !string.IsNullOrEmpty(name)
+            && !session.Projects.Contains(name, StringComparer.CurrentCultureIgnoreCase))
+        {
+            var root = session.Require().Root;
+            if (!session.Workspace.McpAllowCreate || session.WriteTag is null)
+                throw new McpException("Creating is switched off (or no tag is set), so no project was made. The user can allow it in Zaltavik settings (MCP server).");
+            if (!McpProjects.IsValidName(name))
+                throw new McpException("A project name must be one folder name: no slashes, no leading dot and no characters the file system refuses.");
+            var paths = new RootFolderPaths();
+            paths.Set(root);
+            try
+            {
+                // Through the projects' folder service, so the project gets its information file
+                // like one made in Zaltavik.
+                await new NoteFolderService(AreaPathResolver.ForProjects(paths), new FolderTemplateAssignments(paths), "projects")
+                    .CreateAsync(name, cancellationToken);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException)
+            {
+                throw new McpException($"The project '{name}' could not be made (file access problem or a name the file system refuses).");
+            }
+            _context.SetFreeProject(name);
+            _context.Audit.Write("focus_project", session.WorkspaceName, "projects/" + name);
+            session = await _context.OpenAsync(cancellationToken);
+            created = true;
+        }
+        else
+        {
+            session = await _context.ChooseProjectAsync(project, cancellationToken);
+        }
+
+        return ToolOutput.Json(new
+        {
+            project = session.Focus.Project,
+            mode = session.Focus.Mode,
+            created,
+            projects = session.Projects,
+            notice = session.Focus.Notice,
         });
     }
 
