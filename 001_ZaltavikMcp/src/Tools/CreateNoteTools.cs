@@ -151,8 +151,8 @@ public sealed class CreateNoteTools
             if (!note.Tags.Contains(t, StringComparer.CurrentCultureIgnoreCase))
                 note.Tags.Add(t);
 
-        // overwriteExternalChanges: false keeps a file changed elsewhere untouched; only file access errors are turned
-        // into a tool message, other exceptions pass through.
+        // overwriteExternalChanges: false keeps a file changed elsewhere untouched; only file access
+        // errors are turned into a tool message, other exceptions pass through.
         try { await services.Repository.SaveAsync(note, overwriteExternalChanges: false, cancellationToken); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         { throw new McpException("The item could not be saved (file access problem). Nothing was saved."); }
