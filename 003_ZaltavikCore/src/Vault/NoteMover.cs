@@ -44,12 +44,12 @@ public sealed class NoteMover
         var copy = Copy(original, folder, isVault: true);
 
         await _vaultFolders.EnsureAsync(folder, cancellationToken);
-        await _vault.SaveAsync(copy, overwrite: false, cancellationToken);
+        await _vault.SaveAsync(copy, overwriteExternalChanges: false, cancellationToken);
         await VerifyAsync(() => _vault.LoadAsync(copy.RelativePath, cancellationToken), copy);
 
         _index.Update(copy);
         await _notes.DeleteAsync(original, cancellationToken);
-        _index.Remove(original.RelativePath, isVault: false, locked: false);
+        _index.Remove(original);
         return copy;
     }
 
@@ -66,7 +66,7 @@ public sealed class NoteMover
         NoteSecrets.RemoveSecretTypes(copy);
 
         await _noteFolders.EnsureAsync(folder, cancellationToken);
-        await _notes.SaveAsync(copy, overwrite: false, cancellationToken);
+        await _notes.SaveAsync(copy, overwriteExternalChanges: false, cancellationToken);
         await VerifyAsync(() => _notes.LoadAsync(copy.RelativePath, cancellationToken), copy);
 
         _index.Update(copy);

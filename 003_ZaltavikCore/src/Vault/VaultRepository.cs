@@ -104,7 +104,7 @@ public sealed class VaultRepository : IVaultRepository
         note.Updated = now;
         // The created stamp is signed only on the first save, recognised by the note having no
         // file name yet.
-        NoteSignature.Apply(note, _author, includeCreated: note.FileName is null);
+        NoteSignature.Apply(note, _author, isNew: note.FileName is null);
         NoteId.Ensure(note);
         note.IsVault = true;
         // The file name is fixed only after signing, so the first-save check above still sees
