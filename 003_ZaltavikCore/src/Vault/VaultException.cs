@@ -17,3 +17,26 @@ public sealed class VaultLockedException : InvalidOperationException
     /// </summary>
     public VaultLockedException() : base("The vault is locked.") { }
 }
+
+/// <summary>A vault file (the config or an encrypted note) is damaged or does not belong to this vault.</summary>
+public sealed class CorruptVaultFileException : Exception
+{
+    /// <summary>
+    /// Raised when a file cannot be read as what it claims to be.
+    /// </summary>
+    public CorruptVaultFileException(string message) : base(message) { }
+
+    /// <summary>
+    /// Raised with the underlying parse or decryption failure attached.
+    /// </summary>
+    public CorruptVaultFileException(string message, Exception innerException) : base(message, innerException) { }
+}
+
+/// <summary>The master password does not open the vault.</summary>
+public sealed class InvalidVaultPasswordException : Exception
+{
+    /// <summary>
+    /// Raised when the wrapped vault key fails its authentication check.
+    /// </summary>
+    public InvalidVaultPasswordException() : base("The vault password is wrong.") { }
+}
