@@ -1,4 +1,5 @@
 using System.Text;
+using Zaltavik.Core.Storage;
 
 namespace Zaltavik.Core.Clipboard;
 
