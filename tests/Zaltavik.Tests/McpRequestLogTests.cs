@@ -1,0 +1,66 @@
+using Xunit;
+using Zaltavik.Core.Maintenance;
+using Zaltavik.Core.Settings;
+
+namespace Zaltavik.Tests;
+
+public sealed class McpRequestLogTests : IDisposable
+{
+    private readonly TempFolder _folder = new();
+
+    public void Dispose() => _folder.Dispose();
+
+    private static McpRequestEntry Entry(int n, string arguments = "") =>
+        new(DateTimeOffset.Now, "tool" + n, "W", arguments, n % 2 == 0, "", "client", "", "");
+
+    [Fact]
+    public void Read_GivesTheNewestEntriesFirstAndClearRemovesThem()
+    {
+        var log = McpRequestLog.PathFor(Path.Combine(_folder.Path, "settings.json"));
+        for (var n = 1; n <= 3; n++)
+            McpRequestLog.Append(log, Entry(n));
+        File.AppendAllText(log, "{half a line\n");
+
+        Assert.Equal(Path.Combine(_folder.Path, "mcp-requests.log"), log);
+        Assert.Equal(["tool3", "tool2"], McpRequestLog.Read(log, 2).Select(e => e.Tool));
+        Assert.Equal(3, McpRequestLog.Read(log, 10).Count);
+
+        McpHousekeeping.ClearLog(Path.Combine(_folder.Path, "settings.json"));
+        Assert.Empty(McpRequestLog.Read(log, 10));
+    }
+
+    [Fact]
+    public void Append_MovesAFullLogAsideAndReadSpansBoth()
+    {
+        var log = Path.Combine(_folder.Path, "mcp-requests.log");
+        var count = 0;
+        while (!File.Exists(log + ".1") && count < 1000)
+            McpRequestLog.Append(log, Entry(++count, new string('x', 4000)));
+
+        Assert.True(new FileInfo(log + ".1").Length >= McpRequestLog.MaxBytes);
+        Assert.Equal("tool" + count, McpRequestLog.Read(log, 1)[0].Tool);
+        Assert.Equal(count, McpRequestLog.Read(log, int.MaxValue).Count);
+    }
+}
+
+public sealed class McpAutoTagTests
+{
+    [Theory]
+    [InlineData(false, true, true, null, null)]
+    [InlineData(true, false, true, null, null)]
+    [InlineData(true, true, false, "AI", null)]
+    [InlineData(true, true, true, "AI", "AI")]
+    public void Apply_SetsTheTagsFromTheConnectionAndTheActiveWorkspace(
+        bool enabled, bool workspaceEnabled, bool tagNew, string? switchTag, string? tag)
+    {
+        var autoTag = new McpAutoTag();
+        autoTag.Apply(new AppSettings
+        {
+            McpEnabled = enabled, McpNoteTag = " AI ", ActiveWorkspace = "W",
+            Workspaces = [new Workspace("W", "/w") { McpEnabled = workspaceEnabled, McpTagNewNotes = tagNew }],
+        });
+
+        Assert.Equal((switchTag, tag), (autoTag.SwitchTag, autoTag.Tag));
+        Assert.Equal(switchTag is null ? ["b", "ai"] : ["ai", "b"], autoTag.McpFirst(["b", "ai"]));
+    }
+}
