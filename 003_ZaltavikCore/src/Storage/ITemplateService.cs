@@ -5,9 +5,9 @@ using Zaltavik.Core.Models;
 public interface ITemplateService
 {
     /// <summary>
-    /// Reads the fields a template's text defines.
+    /// Reads the fields a template's text defines; null when its header cannot be read.
     /// </summary>
-    TemplateFieldSet ReadFields(string text);
+    TemplateFieldSet? ReadFields(string text);
 
     /// <summary>
     /// Writes the fields and the default field back into the template text.
@@ -17,9 +17,9 @@ public interface ITemplateService
     Task<TemplateLoadResult> ListAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Returns null when the folder has no template.
+    /// Falls back to the default template when the folder has none of its own.
     /// </summary>
-    Task<NoteTemplate?> GetForFolderAsync(
+    Task<NoteTemplate> GetForFolderAsync(
         string area,
         string folderPath,
         CancellationToken cancellationToken = default);
@@ -44,9 +44,9 @@ public interface ITemplateService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Checks template text and returns the validation result as a string.
+    /// Checks template text and returns the validation result as a string; null when it is valid.
     /// </summary>
-    string Validate(string text);
+    string? Validate(string text);
 
     /// <summary>
     /// Returns the new template's file name.
