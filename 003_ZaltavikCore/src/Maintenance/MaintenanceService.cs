@@ -12,8 +12,8 @@ public sealed record MaintenanceResult(int Trashed, int Deleted, int BinDeleted,
 
 /// <summary>
 /// Stores a document in the recycle bin, force-deletes it, or empties the
-/// bin - journalling every one of them so Manage's undo can restore a
-/// document to exactly its previous state.
+/// bin - a deleted document takes its saved versions along, as a bin item
+/// deleted for good does.
 /// </summary>
 /// <remarks>
 /// A bin that is disabled degrades to a permanent delete instead of failing -
@@ -62,7 +62,7 @@ public sealed class MaintenanceService
             // Checked once per run, against the project's cover file, so every document in the
             // slice goes the same way; a permanent run never asks, leaving useBin null and taking
             // the delete path.
-            var useBin = permanent ? null : (bool?)await _bin.IsEnabledAsync(Path.Combine(project, ProjectRecycleBin.CoverFileName), cancellationToken);
+            var useBin = permanent ? null : (bool?)await _bin.IsEnabledAsync(Path.Combine(project, ProjectInfoFile.FileName), cancellationToken);
 
             foreach (var target in documents)
             {
@@ -72,7 +72,8 @@ public sealed class MaintenanceService
                 Note note;
                 try
                 {
-                    note = await _projectRepository.GetAsync(target.Section, target.Id); // trashed included
+                    note = await _projectRepository.LoadAsync(target.Path, cancellationToken)
+                        ?? throw new FileNotFoundException("The document no longer exists.", target.Path);
                 }
                 catch (FileNotFoundException)
                 {
@@ -84,29 +85,26 @@ public sealed class MaintenanceService
                 // below instead of failing the run.
                 if (useBin == true)
                 {
-                    var entry = await _bin.TrashAsync(note, project, cancellationToken);
-                    if (entry is null)
+                    try
                     {
-                        counts.skipped++; // already in the bin, or the source could not be removed
+                        await _bin.TrashAsync(target.Path, cancellationToken);
+                    }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                    {
+                        counts.skipped++; // the source could not be removed
                         continue;
                     }
 
-                    _history.Record(HistoryAction.MovedToBin, entry, target.Section, [target.Id]);
                     counts.trashed++;
                     continue;
                 }
 
                 try
                 {
-                    // A document already in the bin has its bin entry dropped first, so no entry
-                    // points at a deleted document.
-                    if (note.IsTrashed)
-                        await _bin.RemoveFromTrashAsync(note, project, cancellationToken); // no copy - the delete is the removal
-                    await _projectRepository.DeleteAsync(target.Section, note.Id);
-                    // The bin id and last-modified stamp from the target go into the journal so
-                    // undo can put the document back as it was.
-                    _history.Record(HistoryAction.Deleted, project, target.Section, [note.Id], target.BinId,
-                        target.LastModified);
+                    // The document goes first, then its history.
+                    await _projectRepository.DeleteAsync(note, cancellationToken);
+                    if (NoteId.Get(note) is { } id && _history.ProjectFolderOf(target.Path) is { } folder)
+                        await _history.DeleteVersionsOfAsync(folder, id, cancellationToken);
                     counts.deleted++;
                 }
                 catch
@@ -119,87 +117,33 @@ public sealed class MaintenanceService
         // An empty set of bin ids skips reading the bin index altogether.
         if (binIds is not null && binIds.Count > 0)
         {
-            var items = await _bin.ReadAsync(project, cancellationToken);
+            // Looked up again, not trusted from the listing: the bin is
+            // edited by hand, and an entry may have gone between
+            // the user's listing and the run.
+            var items = await _bin.ListAsync(project, cancellationToken);
             // Only listed entries that still exist in the bin are visited; an id with no entry is
             // neither skipped nor failed, just not counted.
-            foreach (var item in System.Linq.Enumerable.Where(items, item => System.Linq.Enumerable.Contains(binIds, item.Id)))
+            foreach (var item in System.Linq.Enumerable.Where(items, item => System.Linq.Enumerable.Contains(binIds, item.BinId)))
             {
                 if (cancellationToken.IsCancellationRequested)
                     break;
 
-                // Looked up again, not trusted from the listing: the bin is
-                // edited by hand, and a path may have been changed between
-                // the user's listing and the run.
-                if (!_bin.TryResolve(project, item.Path, out var stored))
-                {
-                    counts.skipped++;
-                    continue;
-                }
-
-                // A copy whose stamp or size differs from the listing is left alone, since the
-                // user chose to delete what they saw, not what is there now.
-                if (FileHasChanged(stored, item))
-                {
-                    counts.skipped++;
-                    continue;
-                }
-
-                // The copy's file name without extension is the document id the repository deletes
-                // by.
-                var slug = Path.GetFileNameWithoutExtension(stored);
-                Note? note;
                 try
                 {
-                    note = _bin.ReadDocument(stored, item.Section);
-                }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
-                {
-                    counts.failed++;
-                    continue;
-                }
-
-                // A copy that reads back as nothing counts as failed, not skipped, because the
-                // entry still exists.
-                if (note is null)
-                {
-                    counts.failed++;
-                    continue;
-                }
-
-                try
-                {
-                    await _projectRepository.DeleteAsync(item.Section, slug);
-                    // Carries the bin entry the delete was taken from, so undo
-                    // cannot restore a document and leave a dead entry behind.
-                    _history.Record(HistoryAction.DeletedFromBin, project, item.Section, [slug], RelativeBinId(project, stored), item.LastWrite.ToUniversalTime());
+                    // The copy and the versions of its document go together.
+                    await _bin.DeletePermanentlyAsync(item, cancellationToken);
                 }
                 catch
                 {
-                    counts.failed++; // the document is not gone, and neither is its copy
+                    counts.failed++; // the copy is not gone
                     continue;
                 }
 
-                // The copy goes only after the document is deleted: the reverse
-                // order could lose both.
-                _bin.DeleteEntryFile(stored);
                 counts.binDeleted++;
             }
         }
 
         return new MaintenanceResult(counts.trashed, counts.deleted, counts.binDeleted, counts.skipped, counts.failed);
-    }
-
-    private static bool FileHasChanged(string path, BinItem listed)
-    {
-        // 0.001s is this file's own notion of "unchanged": the listing
-        // truncates to milliseconds, while the file's own stamp keeps its
-        // 100ns remainder - without slack every listed document would look changed.
-        var write = File.GetLastWriteTimeUtc(path);
-        // For example, a listed 12:00:00.123 against a stamp of 12:00:00.1234567 differs by
-        // 0.0004567s and still counts as unchanged.
-        const double slackSeconds = 0.001;
-        return Math.Abs((write - listed.LastWrite.ToUniversalTime()).TotalSeconds) > slackSeconds
-            || new FileInfo(path).Length != listed.Bytes;
     }
 
     /// <summary>
