@@ -133,7 +133,7 @@ public sealed class NoteAreaMover
 		await targetFolders.EnsureAsync(folder, cancellationToken);
 		// The first save gives the copy its RelativePath, which the link rewrite below needs as
 		// the new location.
-		await targetRepository.SaveAsync(copy, force: false, cancellationToken);
+		await targetRepository.SaveAsync(copy, overwriteExternalChanges: false, cancellationToken);
 		// The note's own links are rewritten for its new location.
 		var rewritten = 0;
 		(var migratedContent, var count) = AreaLinkRewriter.Rewrite(
@@ -142,7 +142,7 @@ public sealed class NoteAreaMover
 		{
 			copy.Content = migratedContent;
 			rewritten = count;
-			await targetRepository.SaveAsync(copy, force: false, cancellationToken);
+			await targetRepository.SaveAsync(copy, overwriteExternalChanges: false, cancellationToken);
 		}
 		// Verify the copy before the original is allowed to go.
 		var verified = await targetRepository.LoadAsync(copy.RelativePath, cancellationToken);

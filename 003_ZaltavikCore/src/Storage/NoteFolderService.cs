@@ -222,7 +222,9 @@ public sealed class NoteFolderService : INoteFolderService
 		if (!IsProjectFolder(parent)) return false;
 		// Only an information file that says so makes a folder a kind folder — an unconfigured kind folder moves freely.
 		var information = await ProjectInfoFile.ReadAsync(_resolver.ResolveFolder(parent), cancellationToken);
-		var setting = ProjectKinds.Find(information?.Kinds, normalizedPath[(parent.Length + 1)..]);
+		var setting = information is null || ProjectKinds.KindOf(information, normalizedPath[(parent.Length + 1)..]) is not { } kind
+			? null
+			: ProjectKinds.SettingOf(information, kind);
 		return setting is not null && setting.Enabled;
 	}
 
