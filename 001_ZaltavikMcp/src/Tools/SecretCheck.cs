@@ -15,9 +15,11 @@ public static class SecretCheck
         ("an access key", new Regex(@"\bAKIA[0-9A-Z]{16}\b", RegexOptions.Compiled)),
         ("a token", new Regex(@"\b(?:gh[pousr]_[A-Za-z0-9]{30,}|github_pat_\w{20,}|xox[abprs]-[A-Za-z0-9-]{10,}|sk-[A-Za-z0-9_-]{20,})", RegexOptions.Compiled)),
         ("a token", new Regex(@"\beyJ[\w-]{10,}\.eyJ[\w-]{10,}\.[\w-]{10,}", RegexOptions.Compiled)),
-        // A value right after a password or key name; placeholders, parameters and variables
-        // (starting with {{, <, $, %, @, : or *) are not values.
-        ("a password or key", new Regex(@"\b(?:password|passwd|pwd|secret|api[_-]?key|access[_-]?token|client[_-]?secret)\s*[=:]\s*[""']?(?![{<$%@:*]|\s)[^\s;""',]{4,}",
+        // A password in a connection string (Password=...;), or a quoted literal given to a password,
+        // key or token name; placeholders, parameters and variables ({{x}}, <x>, $x, %x%, @x, *) are
+        // no values, and neither is code such as password = input().
+        ("a password", new Regex(@"\b(?:password|passwd|pwd)=(?![{<$%@:*])[^\s;'""]{4,}", RegexOptions.Compiled | RegexOptions.IgnoreCase)),
+        ("a password or key", new Regex(@"\b(?:password|passwd|pwd|secret|api[_-]?key|access[_-]?token|client[_-]?secret|token)[""']?\s*[=:]\s*[""'](?![{<$%@*])[^""'\s]{6,}[""']",
             RegexOptions.Compiled | RegexOptions.IgnoreCase)),
         ("a password in an address", new Regex(@"\b[a-z][a-z0-9+.-]*://[^\s:/@]+:(?!\{\{)[^\s@/]+@", RegexOptions.Compiled | RegexOptions.IgnoreCase)),
     ];
