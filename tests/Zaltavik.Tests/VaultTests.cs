@@ -29,7 +29,7 @@ public sealed class VaultTests : IDisposable
         // No vault service here: the index's own reload on unlock would race the assertions.
         _index = new NoteIndex(_plain);
         _assignments = new FolderTemplateAssignments(_paths);
-        _notes = new VaultNoteService(new Templates(), _repository, VaultFolders(), _index);
+        _notes = new VaultNoteService(new TemplateService(_paths, _assignments, new NoteSerializer()), _repository, VaultFolders(), _index);
     }
 
     private NoteFolderService VaultFolders() => new(AreaPathResolver.ForVault(_paths), _assignments, "vault");
@@ -56,7 +56,7 @@ public sealed class VaultTests : IDisposable
         await _vault.UnlockAsync("second");
 
         var read = await _repository.LoadAsync(created.RelativePath!);
-        Assert.Equal(("Bank", "PIN 4711", true), (read!.Title, read.Content, read.IsVault));
+        Assert.Equal(("Bank", "PIN 4711", true), (read!.Title, read.Content.TrimEnd(), read.IsVault));
     }
 
     [Fact]
@@ -143,25 +143,5 @@ public sealed class VaultTests : IDisposable
         await Assert.ThrowsAsync<NoteConflictException>(() => _repository.SaveAsync(note));
         await _repository.SaveAsync(note, overwriteExternalChanges: true);
         Assert.Equal("changed", (await _repository.LoadAsync(note.RelativePath!))!.Content);
-    }
-
-    /// <summary>Folders have no templates here; a note is just its title and text.</summary>
-    private sealed class Templates : ITemplateService
-    {
-        public Task<NoteTemplate?> GetForFolderAsync(string area, string folderPath, CancellationToken cancellationToken = default) =>
-            Task.FromResult<NoteTemplate?>(null);
-
-        public Note CreateNote(NoteTemplate template, string title, string folderPath, string? initialContent = null, bool toVault = false) =>
-            new() { Title = title, FolderPath = folderPath, Content = initialContent ?? string.Empty, IsVault = toVault };
-
-        public TemplateFieldSet ReadFields(string text) => throw new NotSupportedException();
-        public string WriteFields(string text, IReadOnlyList<TemplateField> fields, string? defaultField) => throw new NotSupportedException();
-        public Task<TemplateLoadResult> ListAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<string> ReadTextAsync(string fileName, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task SaveTextAsync(string fileName, string text, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public string Validate(string text) => throw new NotSupportedException();
-        public Task<string> CreateTemplateAsync(string name, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task RenameTemplateAsync(string fileName, string newName, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task DeleteTemplateAsync(string fileName, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     }
 }
