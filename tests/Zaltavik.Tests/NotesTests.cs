@@ -116,9 +116,10 @@ public sealed class NotesTests : IDisposable
         Assert.Equal(note.Tags, back.Tags);
         Assert.Equal(["owner", "extra"], back.Fields.Keys);
         Assert.Equal("Ana", back.Fields["owner"]);
-        Assert.Equal(("name", "just text"), (_serializer.Parse("just text", "name").Title, _serializer.Parse("just text", "name").Content));
-        Assert.Equal("body", _serializer.Parse("---\r\n_title: ''\r\n---\r\nbody", "file").Content);
-        Assert.Equal("file", _serializer.Parse("---\r\n_title: ''\r\n---\r\nbody", "file").Title);
+        var bare = _serializer.Parse("just text", "name");
+        Assert.Equal(("name", "just text"), (bare.Title, bare.Content));
+        var crlf = _serializer.Parse("---\r\n_title: ''\r\n---\r\nbody", "file");
+        Assert.Equal(("file", "body"), (crlf.Title, crlf.Content));
         Assert.Throws<NoteFormatException>(() => _serializer.Parse("---\n_title: [open\n---\nx", "f"));
     }
 
