@@ -38,6 +38,12 @@ public static class Loc
     /// <summary>The languages this build ships, for a language picker.</summary>
     public static IReadOnlyList<LanguageInfo> Languages => SupportedLanguages;
 
+    /// <summary>The program's name in the current language, for title bars that XAML binds.</summary>
+    public static string Title => T("app.title");
+
+    /// <summary>The strings as a XAML binding source (<see cref="LocBindingSource"/>).</summary>
+    public static LocBindingSource Instance { get; } = new();
+
     /// <summary>The code the current strings are for.</summary>
     public static string Language { get; private set; } = DefaultLanguage;
 
