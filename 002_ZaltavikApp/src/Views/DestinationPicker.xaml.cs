@@ -21,7 +21,7 @@ public partial class DestinationPicker : System.Windows.Controls.UserControl
     /// </summary>
     public void FocusTree()
     {
-        (FolderTree.IsVisible && FolderTree.HasItems ? FolderTree : AreaList).Focus();
+        (FolderTree.IsVisible && FolderTree.HasItems ? (UIElement)FolderTree : AreaList).Focus();
     }
 
     /// <summary>

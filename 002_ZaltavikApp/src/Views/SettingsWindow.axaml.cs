@@ -54,8 +54,8 @@ public partial class SettingsWindow : FluentWindow
 		InitializeComponent();
 
 		HotkeyList.ItemsSource = _hotkeys;
-		LanguageBox.DisplayMemberPath = nameof(LanguageOption.NativeName);
-		LanguageBox.SelectedValuePath = nameof(LanguageOption.Code);
+		LanguageBox.DisplayMemberPath = nameof(LanguageInfo.NativeName);
+		LanguageBox.SelectedValuePath = nameof(LanguageInfo.Code);
 		ThemeBox.DisplayMemberPath = "Name";
 		ThemeBox.SelectedValuePath = "Value";
 		OpenModeBox.DisplayMemberPath = "Name";
