@@ -96,4 +96,24 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal(In("a_b"), WorkspaceLocation.CombineForNew(_root.Path, " a/b.. "));
         Assert.Equal("", WorkspaceLocation.CombineForNew("rel", "x"));
     }
+
+    [Fact]
+    public async Task WorkspaceMarker_ClaimsAFolderOnlyWhenAdoptingOrUnclaimed()
+    {
+        var folder = Directory.CreateDirectory(In("ws")).FullName;
+        Assert.Null(await WorkspaceMarker.ReadAsync(folder));
+
+        await WorkspaceMarker.WriteAsync(folder, "a", "Work", adopt: false);
+        Assert.Equal(FolderState.Workspace, WorkspaceLocation.Inspect(folder));
+        await WorkspaceMarker.WriteAsync(folder, "b", "Other", adopt: false);
+        Assert.Equal(new WorkspaceMarker("a", "Work", folder), await WorkspaceMarker.ReadAsync(folder));
+
+        var moved = In("moved");
+        Directory.Move(folder, moved);
+        await WorkspaceMarker.WriteAsync(moved, "a", "Renamed", adopt: true, setLocation: false);
+        Assert.Equal(new WorkspaceMarker("a", "Renamed", folder), await WorkspaceMarker.ReadAsync(moved));
+
+        File.WriteAllText(Path.Combine(moved, ".zaltavik-workspace.json"), "{ broken");
+        Assert.Null(await WorkspaceMarker.ReadAsync(moved));
+    }
 }
