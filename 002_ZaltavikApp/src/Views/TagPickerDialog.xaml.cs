@@ -18,8 +18,9 @@ public partial class TagPickerDialog : FluentWindow
     {
         InitializeComponent();
         // Tags match without case, as everywhere else; the first spelling met is the one shown.
-        var ticked = new HashSet<string>(selected, StringComparer.CurrentCultureIgnoreCase);
-        _rows = available.Concat(ticked)
+        var selectedTags = selected.ToList();
+        var ticked = new HashSet<string>(selectedTags, StringComparer.CurrentCultureIgnoreCase);
+        _rows = available.Concat(selectedTags)
             .Distinct(StringComparer.CurrentCultureIgnoreCase)
             .Select(tag => new TagRow(tag) { IsChecked = ticked.Contains(tag) })
             .ToList();
