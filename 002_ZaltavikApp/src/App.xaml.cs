@@ -310,7 +310,7 @@ public partial class App : Application
 
             // The factory resolves a fresh transient flow on each call.
             var created = await _services.GetRequiredService<Func<NewItemFlow>>()()
-                .ShowForTextAsync(content, Loc.T("main.newItem"), snippet: true);
+                .ShowForTextAsync(content, Loc.T("main.newItem"), editableContent: true);
             if (created is not null)
             {
                 await _services.GetRequiredService<MainWindow>().ShowNewNoteAsync(created);

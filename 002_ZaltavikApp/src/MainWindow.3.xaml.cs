@@ -350,7 +350,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         // The parent path is everything before the last '/'. A top-level folder gets the empty
         // string, which stands for the area root.
         var currentParent = node.FolderPath.Contains('/') ? node.FolderPath[..node.FolderPath.LastIndexOf('/')] : string.Empty;
-        var own = node.IsVaultNode ? NoteArea.Vault : node.IsProjectsNode ? NoteArea.Projects : NoteArea.Notes;
+        var own = node.IsVaultNode ? NoteArea.Vault : node.IsProjectsNode ? NoteArea.Projects : NoteArea.Snippets;
         var result = await _createItemDialog().AskAsync(new ItemDialogRequest(
             ItemDialogMode.MoveFolder, Loc.T("move.toFolderTitle"), Loc.T("move.button"),
             Loc.F("move.folderLabel", node.Header),

@@ -12,7 +12,6 @@ using Zaltavik.App.Editor;
 using Zaltavik.App.Interop;
 using Zaltavik.App.ViewModels;
 using Zaltavik.App.Views;
-using Zaltavik.Core.Licensing;
 using Zaltavik.Core.Localization;
 using Zaltavik.Core.Models;
 using Zaltavik.Core.Settings;
@@ -102,13 +101,13 @@ public partial class MainWindow : FluentWindow
     {
         HandOff? handOff = null;
         // Documents already at the target are skipped; a freeze always goes through, it may carry a new purpose.
-        List<MainListItem> targets = [.. SelectedDocuments().Where(d => status == DocumentStatus.Frozen || d.DocStatus != status)];
+        List<MainListItem> targets = [.. SelectedDocuments().Where(d => status == DocumentStatus.Out || d.DocStatus != status)];
         if (targets.Count == 0)
         {
             return;
         }
         // A freeze carries one purpose, asked once for the selection. Reopening needs none.
-        if (status == DocumentStatus.Frozen && (handOff = AskHandOff(ProjectOf(targets[0]), current: null)) is null)
+        if (status == DocumentStatus.Out && (handOff = AskHandOff(ProjectOf(targets[0]), current: null)) is null)
         {
             return;
         }
@@ -151,7 +150,7 @@ public partial class MainWindow : FluentWindow
         NoteArea start = preselect ?? source;
         // A move into Projects from elsewhere suggests the loaded project's folder; otherwise a shared current
         // folder is kept.
-        var folder = start == NoteArea.Project && source != NoteArea.Project ? _viewModel.SuggestedProjectFolder
+        var folder = start == NoteArea.Projects && source != NoteArea.Projects ? _viewModel.SuggestedProjectFolder
             : sameFolder ? current : string.Empty;
         ItemDialogResult? result = await _createItemDialog().AskAsync(new ItemDialogRequest(
             ItemDialogMode.Move,
@@ -178,7 +177,7 @@ public partial class MainWindow : FluentWindow
         }
         else
         {
-            await MoveToOrFromProjectsAsync(notes, destination.Area == NoteArea.Project, destination.FolderPath);
+            await MoveToOrFromProjectsAsync(notes, destination.Area == NoteArea.Projects, destination.FolderPath);
         }
     }
 
@@ -409,7 +408,7 @@ public partial class MainWindow : FluentWindow
             var current = link.ExpiresUtc is { } expires
                 ? Loc.F("share.currentExpiry", expires.ToLocalTime().ToString("g"))
                 : Loc.T("share.currentNoExpiry");
-            var dialog = new ShareLinkDialog(_sharing.BuildUrl(link.Token), 0, currentLink: true,
+            var dialog = new ShareLinkDialog([_sharing.BuildUrl(link.Token)], 0, allAlreadyShared: true,
                 _clipboardWriter.SetTextAsync, current) { Owner = this };
             // A Minutes value of -1 means the expiry was left unchanged; 0 clears the expiry, and
             // a positive value sets that many minutes from now.

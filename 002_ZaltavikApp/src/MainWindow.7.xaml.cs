@@ -1,10 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
-using Zaltavik.App.Settings.Pages;
 using Zaltavik.App.ViewModels;
 using Zaltavik.Core.Localization;
 using Zaltavik.Core.Models;
-using Zaltavik.Core.Platform;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
 using WpfButton = System.Windows.Controls.Button;

@@ -21,7 +21,6 @@ using Zaltavik.Core.Storage;
 using ICSharpCode.AvalonEdit.Document;
 using Microsoft.Web.WebView2.Core;
 using Wpf.Ui.Controls;
-using CloseRequest = Zaltavik.App.ViewModels.CloseRequest;
 using FolderNodeViewModel = Zaltavik.App.ViewModels.FolderNodeViewModel;
 using MainListItem = Zaltavik.App.ViewModels.MainListItem;
 using MainViewModel = Zaltavik.App.ViewModels.MainViewModel;
@@ -311,7 +310,7 @@ public partial class MainWindow
         {
             SidePanelBody.Content = _flaggedNotesPanel ??= new FlaggedNotesPanel(
                 _noteIndex,
-                note => _viewModel.GoTo(new SearchResult(SearchMatch.Tag, note, null)),
+                note => _viewModel.GoTo(new SearchResult(SearchMatch.Tags, note, null)),
                 async note =>
                 {
                     var toast = await _viewModel.UnflagAsync(note);

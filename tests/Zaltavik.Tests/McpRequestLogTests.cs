@@ -64,3 +64,38 @@ public sealed class McpAutoTagTests
         Assert.Equal(switchTag is null ? ["b", "ai"] : ["ai", "b"], autoTag.McpFirst(["b", "ai"]));
     }
 }
+
+public sealed class McpActivityTests
+{
+    private static McpRequestEntry At(DateTimeOffset time, string client, string workspace = "W") =>
+        new(time, "get_item", workspace, "", true, "", client, "get_item", "");
+
+    [Fact]
+    public void Clients_ListsTheWorkspacesRecentClientsNewestFirstAndMarksTheActiveOnes()
+    {
+        var now = DateTimeOffset.Now;
+        var entries = McpActivity.ForWorkspace(
+        [
+            At(now.AddMinutes(-1), "Claude"), At(now.AddMinutes(-30), "code"), At(now.AddMinutes(-40), "Claude"),
+            At(now.AddMinutes(-2), "other", workspace: "X"), At(now.AddMinutes(-3), ""), At(now.AddDays(-2), "old"),
+        ], "w");
+
+        var clients = McpActivity.Clients(entries, now, TimeSpan.FromHours(24), TimeSpan.FromMinutes(5), 3);
+
+        Assert.Equal([("Claude", true), ("code", false)], clients.Select(c => (c.Name, c.Active)));
+        Assert.Equal(now.AddMinutes(-1), clients[0].LastTime);
+    }
+
+    [Fact]
+    public void AccessInfo_ShowsTheLockedFocusAndSwitchesWritingOffWithoutAValidTag()
+    {
+        var workspace = new Workspace("W", "/w") { McpFocusedProject = "Site", McpFocusedScope = "docs/api" };
+        var settings = new AppSettings { McpEnabled = true, McpNoteTag = " , ", ActiveWorkspace = "W", Workspaces = [workspace] };
+
+        var info = McpAccessInfo.From(settings);
+
+        Assert.Equal(new McpAccessInfo("W", true, "Site › docs › api", false, false, "", true), info);
+        settings.McpNoteTag = "AI";
+        Assert.True(McpAccessInfo.From(settings) is { AllowCreate: true, AllowEdit: true, Tag: "AI" });
+    }
+}

@@ -128,7 +128,7 @@ internal sealed class MarkdownEditorAssist
         {
             // Empty position: start the slash block menu like typing "/".
             var afterSlash = CompletionDetector.Detect(before + "/", caret + 1);
-            if (afterSlash == null || afterSlash.Kind != CompletionKind.Block)
+            if (afterSlash == null || afterSlash.Kind != CompletionKind.Slash)
                 return;
             Apply(new TextEdit(caret, 0, "/", caret + 1, 0));
         }
@@ -258,12 +258,12 @@ internal sealed class MarkdownEditorAssist
     {
         switch (context.Kind)
         {
-            case CompletionKind.Block:
+            case CompletionKind.Slash:
                 return SlashMenu.Filter(context.Query).Select(item => new CompletionEntry(
                     item.Language == null ? Loc.T(item.LabelKey) : Loc.F(item.LabelKey, item.Language),
                     Hint(item),
                     item)).ToList();
-            case CompletionKind.CodeLanguage:
+            case CompletionKind.FenceLanguage:
                 return CodeLanguages.Filter(context.Query).Select(l => new CompletionEntry(l, null, l)).ToList();
             default:
                 // Link targets are read once per drop-down session and reset by Hide.

@@ -189,7 +189,7 @@ public sealed partial class ShareHttpServer : IDisposable
         {
             // An empty token renders the not-found page, so unknown paths look the same as unknown
             // shares.
-            var missing = await _pages.GetAsync(string.Empty, revealFirstVisit: false, timeout.Token);
+            var missing = await _pages.GetAsync(string.Empty, recordOpen: false, timeout.Token);
             await WriteAsync(stream, 404, "text/html; charset=utf-8", missing.Html, timeout.Token);
             return;
         }
@@ -205,11 +205,11 @@ public sealed partial class ShareHttpServer : IDisposable
             return;
         }
 
-        var result = await _pages.GetAsync(token, revealFirstVisit: true, timeout.Token);
+        var result = await _pages.GetAsync(token, recordOpen: true, timeout.Token);
         // Any status other than the two named, including not found, becomes 404.
         var statusCode = result.Status switch
         {
-            SharedPageStatus.Available => 200,
+            SharedPageStatus.Ok => 200,
             SharedPageStatus.Unavailable => 503,
             _ => 404,
         };

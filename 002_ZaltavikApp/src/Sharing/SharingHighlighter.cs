@@ -16,6 +16,6 @@ public static class SharingHighlighter
         // The lock makes shared pages, which arrive on worker threads, use the highlighter one
         // call at a time.
         lock (Gate)
-            return EditorHighlighting.HighlightToHtml(language, code, literal: false);
+            return EditorHighlighting.HighlightToHtml(language, code, isDark: false);
     }
 }

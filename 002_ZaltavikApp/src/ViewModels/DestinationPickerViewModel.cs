@@ -164,7 +164,7 @@ public sealed partial class DestinationPickerViewModel : ObservableObject
         }
 
         Areas.Add(new AreaEntry(NoteArea.Projects));
-        Areas.Add(new AreaEntry(NoteArea.Notes));
+        Areas.Add(new AreaEntry(NoteArea.Snippets));
         Areas.Add(new AreaEntry(NoteArea.Vault));
 
         var start = initial ?? new FolderDestination(

@@ -149,7 +149,7 @@ public sealed partial class EditorViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowOutRow), nameof(ShowStatusRow))]
-    public partial string StatusKey { get; set; } = NoteStatus.Key(DocumentStatus.Open);
+    public partial string StatusKey { get; set; } = NoteStatus.Key(DocumentStatus.Draft);
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowOutRow), nameof(ShowStatusRow))]
@@ -207,7 +207,7 @@ public sealed partial class EditorViewModel : ObservableObject
 
         switch (DefaultMode)
         {
-            case NoteOpenMode.Editing:
+            case NoteOpenMode.Edit:
                 IsPreviewMode = false;
                 break;
             case NoteOpenMode.Preview:
@@ -233,7 +233,7 @@ public sealed partial class EditorViewModel : ObservableObject
     public string OutSeparator => OutTo.Length > 0 ? " · " : string.Empty;
 
     /// <summary>Whether the hand-off row shows — a project note handed off.</summary>
-    public bool ShowOutRow => ShowStatus && StatusKey == NoteStatus.Key(DocumentStatus.WithAgent);
+    public bool ShowOutRow => ShowStatus && StatusKey == NoteStatus.Key(DocumentStatus.Out);
 
     public bool HasStatusHint => StatusHint.Length > 0;
 
@@ -250,7 +250,7 @@ public sealed partial class EditorViewModel : ObservableObject
     {
         var loaded = _note;
         if (loaded is not { IsProject: true }
-            || NoteStatus.Get(loaded) != DocumentStatus.WithAgent
+            || NoteStatus.Get(loaded) != DocumentStatus.Out
             || AskHandOff is not { } ask)
         {
             return;
@@ -286,7 +286,7 @@ public sealed partial class EditorViewModel : ObservableObject
             ? string.Empty
             : handOff.For is { } target
                 ? Loc.F("status.out.forFormat", target)
-                : NoteStatus.Label(DocumentStatus.WithAgent);
+                : NoteStatus.Label(DocumentStatus.Out);
     }
 
     [RelayCommand(CanExecute = nameof(CanOpenOutTo))]
@@ -309,7 +309,7 @@ public sealed partial class EditorViewModel : ObservableObject
     {
         StatusHint = string.Empty;
         if (_note is not { IsProject: true } note
-            || NoteStatus.Get(note) is not (DocumentStatus.Open or DocumentStatus.InReview))
+            || NoteStatus.Get(note) is not (DocumentStatus.Draft or DocumentStatus.Working))
         {
             return;
         }
@@ -497,7 +497,7 @@ public sealed partial class EditorViewModel : ObservableObject
     ///     The open note's area — a move stays inside it, and the tree drops
     ///     an area disabled in settings, whose notes show nowhere.
     /// </summary>
-    public NoteArea OpenArea => _note is null ? NoteArea.Notes : NoteAreas.Of(_note);
+    public NoteArea OpenArea => _note is null ? NoteArea.Snippets : NoteAreas.Of(_note);
 
     private static string KeyOf(bool isVault, bool isProject)
     {
@@ -1590,7 +1590,7 @@ public sealed partial class EditorViewModel : ObservableObject
         }
 
         HandOff? handOff = null;
-        if (status == DocumentStatus.WithAgent && AskHandOff is { } ask)
+        if (status == DocumentStatus.Out && AskHandOff is { } ask)
         {
             // A new hand-off is asked for with no previous recipient.
             handOff = ask(ProjectOfNote(note), null);
@@ -1604,7 +1604,7 @@ public sealed partial class EditorViewModel : ObservableObject
                     _loading = true;
                     try
                     {
-                        StatusKey = oldValue ?? NoteStatus.Key(DocumentStatus.Open);
+                        StatusKey = oldValue ?? NoteStatus.Key(DocumentStatus.Draft);
                     }
                     finally
                     {

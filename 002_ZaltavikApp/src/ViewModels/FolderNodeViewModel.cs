@@ -125,10 +125,9 @@ public sealed partial class FolderNodeViewModel : ObservableObject
     public static Wpf.Ui.Controls.SymbolRegular KindSymbol(DocumentKind kind) => kind switch
     {
         DocumentKind.Specification => (Wpf.Ui.Controls.SymbolRegular)0xF3AF,
-        DocumentKind.Designs => (Wpf.Ui.Controls.SymbolRegular)0xEC9A,
-        DocumentKind.Research => (Wpf.Ui.Controls.SymbolRegular)0xF299,
-        DocumentKind.Plans => (Wpf.Ui.Controls.SymbolRegular)0xF56C,
-        DocumentKind.Templates => (Wpf.Ui.Controls.SymbolRegular)0xF403,
+        DocumentKind.Decision => (Wpf.Ui.Controls.SymbolRegular)0xEC9A,
+        DocumentKind.Analysis => (Wpf.Ui.Controls.SymbolRegular)0xF299,
+        DocumentKind.Plan => (Wpf.Ui.Controls.SymbolRegular)0xF56C,
         _ => (Wpf.Ui.Controls.SymbolRegular)0xE1DF,
     };
 
@@ -137,7 +136,7 @@ public sealed partial class FolderNodeViewModel : ObservableObject
     /// its extra groups (focus tree).</summary>
     public Wpf.Ui.Controls.SymbolRegular Symbol => Kind switch
     {
-        NodeKind.ProjectsFolder when IsKindFolder => KindSymbol(DocKind ?? DocumentKind.Snippets),
+        NodeKind.ProjectsFolder when IsKindFolder => KindSymbol(DocKind ?? DocumentKind.Note),
         NodeKind.ProjectsFolder when IsProject => (Wpf.Ui.Controls.SymbolRegular)0xE1BC,
         NodeKind.NotesRoot => (Wpf.Ui.Controls.SymbolRegular)0xF570,
         NodeKind.ProjectsRoot => (Wpf.Ui.Controls.SymbolRegular)0xE1C8,

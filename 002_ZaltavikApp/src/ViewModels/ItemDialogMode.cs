@@ -8,5 +8,8 @@ public enum ItemDialogMode
 	Move,
 	MoveFolder,
 	New,
-	NewFromText
+	NewFromText,
+	/// <summary>Creating a template or a project: the dialog keeps its form-only size.</summary>
+	CreateTemplate,
+	CreateProject
 }

@@ -58,7 +58,7 @@ public sealed partial class ItemDialogViewModel : ObservableObject
     public string Summary => _request.Summary;
     public bool ShowSummary => Summary.Length > 0;
 
-    public bool ShowNewItemFields => _request.Mode is ItemDialogMode.Create or ItemDialogMode.CreateInside;
+    public bool ShowNewItemFields => _request.Mode is ItemDialogMode.New or ItemDialogMode.NewFromText;
     /// <summary>Create only: the title field + content text box.</summary>
     public bool ShowContent => ShowNewItemFields;
 
@@ -92,7 +92,7 @@ public sealed partial class ItemDialogViewModel : ObservableObject
             return destination is null
                 ? string.Empty
                 : string.Join(" › ",
-                    new[] { Loc.T(destination.Area == NoteArea.Shared ? "common.projects" : destination.Area == NoteArea.Vault ? "common.vault" : "common.notes") }
+                    new[] { Loc.T(destination.Area == NoteArea.Projects ? "common.projects" : destination.Area == NoteArea.Vault ? "common.vault" : "common.notes") }
                         .Concat(FolderNames(destination.FolderPath)));
         }
     }
@@ -166,7 +166,7 @@ public sealed partial class ItemDialogViewModel : ObservableObject
         // The picker is forced open when there is an error to fix, and for every mode other than
         // creating, because only new items can use the collapsed destination line.
         ShowPicker = !request.DestinationCollapsed || request.Error.Length > 0
-            || request.Mode is not (ItemDialogMode.Create or ItemDialogMode.CreateInside);
+            || request.Mode is not (ItemDialogMode.New or ItemDialogMode.NewFromText);
         // Only read-only previews are cut; the full text is kept in _fullText so a Move or Delete
         // still carries the untruncated content in the result. With 600 as the cap, 601 characters
         // or more give 600 plus an ellipsis.
@@ -332,7 +332,7 @@ public sealed partial class ItemDialogViewModel : ObservableObject
 
         // An empty or whitespace title still gives a preview, titled with the area's default
         // new-item name.
-        var title = Title.Trim().Length > 0 ? Title.Trim() : Loc.T(destination.Area == NoteArea.Shared ? "main.newDocument" : "main.newNote");
+        var title = Title.Trim().Length > 0 ? Title.Trim() : Loc.T(destination.Area == NoteArea.Projects ? "main.newDocument" : "main.newNote");
         try
         {
             // The last argument marks vault destinations, so the preview matches how the note

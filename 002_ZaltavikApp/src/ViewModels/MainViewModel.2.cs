@@ -1,9 +1,9 @@
 using System.ComponentModel;
+using System.IO;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Zaltavik.App.Services;
 using Zaltavik.Core.Clipboard;
 using Zaltavik.Core.Models;
 using Zaltavik.Core.Search;
@@ -154,7 +154,7 @@ public sealed partial class MainViewModel : ObservableObject
     public IReadOnlyList<SearchResult> SearchAll(string text)
     {
         var scope = SearchScope.Notes | SearchScope.Clipboard | SearchScope.Projects |
-                    (_vault.IsUnlocked ? SearchScope.Vault : SearchScope.None);
+                    (_vault.IsUnlocked ? SearchScope.Vault : default);
         // Searches only the vault when it is unlocked; the result is capped at 30.
         return _searchService.Search(text, scope, false).Take(30).ToList();
     }

@@ -1,3 +1,4 @@
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Zaltavik.Core.Clipboard;
 using Zaltavik.Core.Search;
@@ -358,7 +359,7 @@ public sealed partial class MainViewModel : ObservableObject
 				LastTrashed.AddRange(await _projectBin.TrashFolderAsync(folder.FolderPath));
 			}
 
-			await FolderServiceFor(folder).DeleteAsync(folder.FolderPath, recursive: true);
+			await FolderServiceFor(folder).DeleteAsync(folder.FolderPath, deleteContents: true);
 			StopSharingOfMoved(folder);
 
 			// Focus is updated last, after the folder is gone from disk.
@@ -370,7 +371,7 @@ public sealed partial class MainViewModel : ObservableObject
 
 	// ── Clipboard (card specification: includes pin toggle, copy, and delete) ──────
 
-	public bool IsClipboardView => SelectedNode?.Kind is NodeKind.PinnedRoot or NodeKind.HistoryRoot or NodeKind.ClipboardFolder;
+	public bool IsClipboardView => SelectedNode?.Kind is NodeKind.ClipboardRoot or NodeKind.SmartGroup or NodeKind.SmartFolder;
 
 	/// <summary>Full text for copying — clipboard items directly, notes from the index.</summary>
 	public string GetCopyText(MainListItem item)
@@ -459,7 +460,7 @@ public sealed partial class MainViewModel : ObservableObject
 			await Editor.CloseAsync();
 			// A hand-off is written only when its details are supplied. Otherwise HandedOff is set
 			// like any other status.
-			var note = status == DocumentStatus.HandedOff && handOff is not null
+			var note = status == DocumentStatus.Out && handOff is not null
 				? await _projectNoteService.HandOffAsync(PathOf(item), handOff)
 				: await _projectNoteService.SetStatusAsync(PathOf(item), status);
 
@@ -485,7 +486,7 @@ public sealed partial class MainViewModel : ObservableObject
 			return null;
 
 		// Prefer a candidate that exists in the index, so the vault's "locked" message doesn't hide an existing note.
-		var link = candidates.FirstOrDefault(c => FindNote(c.Area == NoteArea.Vault, c.Path, c.Area == NoteArea.Project) is not null) ?? candidates[0];
+		var link = candidates.FirstOrDefault(c => FindNote(c.Area == NoteArea.Vault, c.Path, c.Area == NoteArea.Projects) is not null) ?? candidates[0];
 		var waitForVaultNotes = false;
 		if (link.Area == NoteArea.Vault && !_vault.IsUnlocked)
 		{
@@ -501,7 +502,7 @@ public sealed partial class MainViewModel : ObservableObject
 
 		var note = await FindNoteAsync(
 			link.Area == NoteArea.Vault, link.Path, waitForVaultNotes,
-			link.Area == NoteArea.Project);
+			link.Area == NoteArea.Projects);
 		if (note is null)
 			return Loc.F("editor.linkNoteNotFound", link.Path);
 

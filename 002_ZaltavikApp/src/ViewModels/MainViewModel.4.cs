@@ -55,7 +55,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Where a new note would land, or null when none can be created here.</summary>
     public FolderDestination? SelectedNoteDestination =>
         CanCreateNote
-            ? FolderDestination.Of(IsVaultView ? NoteArea.Vault : IsProjectsView ? NoteArea.Projects : NoteArea.Notes, SelectedNode!.FolderPath)
+            ? FolderDestination.Of(IsVaultView ? NoteArea.Vault : IsProjectsView ? NoteArea.Projects : NoteArea.Snippets, SelectedNode!.FolderPath)
             : null;
 
     /// <summary>
@@ -486,7 +486,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (!folder.IsVaultNode)
         {
             _sharing.StopSharingUnderFolder(folder.FolderPath,
-                folder.IsProjectsNode ? NoteArea.Projects : NoteArea.Notes);
+                folder.IsProjectsNode ? NoteArea.Projects : NoteArea.Snippets);
         }
     }
 

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using Zaltavik.App.Sharing;
 using Zaltavik.Core.Clipboard;
-using Zaltavik.Core.Clipboard.Smart;
 using Zaltavik.Core.Clipboard.SmartFolders;
 using Zaltavik.Core.Localization;
 using Zaltavik.Core.Models;
@@ -21,7 +20,7 @@ public sealed partial class MainViewModel : ObservableObject
 private List<FolderNodeViewModel> BuildTree(IReadOnlyList<string> folders, IReadOnlyList<string> projectFolders, IReadOnlyDictionary<string, ProjectInfo> projectInfos, string focusedProject, IReadOnlyList<VaultFolderInfo> vaultStructure, bool vaultUnlocked, IReadOnlyList<SmartFolderGroupView> smartGroups)
 {
     var notesRoot = new FolderNodeViewModel(NodeKind.NotesRoot, Loc.T("common.notes"), "");
-    FolderTreeBuilder.AddFolders(notesRoot, NodeKind.NotesFolder, folders.Select(f => (f, string.Empty)), highlight: "");
+    FolderTreeBuilder.AddFolders(notesRoot, NodeKind.NotesFolder, folders.Select(f => (f, string.Empty)), focusedProject: "");
 
     // The focused project (the MCP focus target) is hoisted out of Projects into
     // its own top section; "Projects" then lists the remaining, others'
@@ -69,7 +68,7 @@ private List<FolderNodeViewModel> BuildTree(IReadOnlyList<string> folders, IRead
         projectFolders.Where(f => focusRoot is null
                                   || (!f.Equals(focusName!, StringComparison.OrdinalIgnoreCase)
                                       && !f.StartsWith(focusName + "/", StringComparison.OrdinalIgnoreCase)))
-            .Select(f => (f, string.Empty)), highlight: focusedProject,
+            .Select(f => (f, string.Empty)), focusedProject: focusedProject,
         projectInfos: projectInfos);
     foreach (var project in projectsRoot.Children)
     {
@@ -87,7 +86,7 @@ private List<FolderNodeViewModel> BuildTree(IReadOnlyList<string> folders, IRead
     FolderTreeBuilder.AddFolders(vaultRoot, NodeKind.VaultFolder,
         vaultStructure.Where(f => f.Path.Length > 0)
             .Select(f => (f.Path,
-                !vaultUnlocked && f.NoteCount > 0 ? $" ({f.NoteCount})" : string.Empty)), highlight: "");
+                !vaultUnlocked && f.NoteCount > 0 ? $" ({f.NoteCount})" : string.Empty)), focusedProject: "");
 
     var clipRoot = new FolderNodeViewModel(NodeKind.ClipboardRoot, "Clipboard", "");
     foreach (var view in smartGroups)
@@ -314,7 +313,7 @@ private MainListItem ToNoteListItem(Note n, bool vault, bool project)
         StatusOf(n),
         ProgressOf(n),
         n.Flagged,
-        !vault && n.RelativePath is not null && _sharing.IsShared(n.RelativePath, project ? NoteArea.Project : NoteArea.Notes),
+        !vault && n.RelativePath is not null && _sharing.IsShared(n.RelativePath, project ? NoteArea.Projects : NoteArea.Snippets),
         project ? NoteStatus.Get(n) : null,
         StaleTextOf(n),
         project && NoteStatus.GetExpectReturn(n),

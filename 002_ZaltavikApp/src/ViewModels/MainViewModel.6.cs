@@ -18,10 +18,8 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private static int StatusRank(DocumentStatus? status) => status switch
     {
-        DocumentStatus.Urgent => 0,
-        DocumentStatus.Blocked => 1,
-        DocumentStatus.InProgress => 2,
-        DocumentStatus.Handoff => 3,
+        DocumentStatus.Working => 2,
+        DocumentStatus.Out => 3,
         DocumentStatus.Done => 4,
         _ => 5,
     };

@@ -5,19 +5,8 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
-using Zaltavik.App.Bootstrap;
-using Zaltavik.App.Features.Dashboard;
-using Zaltavik.App.Features.Explorer;
-using Zaltavik.App.Features.Metadata;
-using Zaltavik.App.Features.Ignore;
-using Zaltavik.App.Features.Markdown;
-using Zaltavik.App.Features.Mcp;
-using Zaltavik.App.Features.Search;
 using Zaltavik.Core.Models;
 using Zaltavik.Core.Localization;
-using Zaltavik.Core.Platform;
-using Zaltavik.Core.Security;
-using Zaltavik.Core.Util;
 using Zaltavik.Core.Storage;
 using SysPath = System.IO.Path;
 
@@ -48,7 +37,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (value is { ShowsDashboard: true } && !_isRebuilding)
             RecordInHistory(DashboardKeyPrefix + value.FolderPath);
         if (value?.Kind == NodeKind.ProjectsRoot && !_isRebuilding) RecordInHistory(DashboardKeyPrefix);
-        RefreshList();
+        RefreshList(keepSelection: false);
         RefreshDashboard();
         // Fire-and-forget: the bin listing loads after the list refresh and is skipped during
         // rebuilds.
@@ -56,10 +45,10 @@ public sealed partial class MainViewModel : ObservableObject
         if (value?.Kind == NodeKind.TemplatesRoot && !_isRebuilding) _ = RefreshAsync();
     }
 
-    partial void OnOnlyMarkedChanged(bool value) => RefreshList(resetSelection: true);
+    partial void OnOnlyMarkedChanged(bool value) => RefreshList(keepSelection: false);
 
-    partial void OnStatusFilterChanged(string value) => RefreshList(resetSelection: true);
-    partial void OnSortByStatusChanged(bool value) => RefreshList(resetSelection: true);
+    partial void OnStatusFilterChanged(string value) => RefreshList(keepSelection: false);
+    partial void OnSortByStatusChanged(bool value) => RefreshList(keepSelection: false);
 
     partial void OnSelectedItemChanged(MainListItem? value)
     {
@@ -78,11 +67,11 @@ public sealed partial class MainViewModel : ObservableObject
         // The two-character prefix picks the open mode; the rest of the key is passed on as the
         // path.
         if (item.Key.StartsWith("n:", StringComparison.Ordinal))
-            _ = Editor.OpenNoteAsync(item.Key[2..], isTemplate: false);
+            _ = Editor.OpenNoteAsync(item.Key[2..], isVault: false);
         else if (item.Key.StartsWith("p:", StringComparison.Ordinal))
-            _ = Editor.OpenNoteAsync(item.Key[2..], isTemplate: false, isProject: true);
+            _ = Editor.OpenNoteAsync(item.Key[2..], isVault: false, isProject: true);
         else if (item.Key.StartsWith("v:", StringComparison.Ordinal))
-            _ = Editor.OpenNoteAsync(item.Key[2..], isTemplate: true);
+            _ = Editor.OpenNoteAsync(item.Key[2..], isVault: true);
         else if (item.Key.StartsWith("t:", StringComparison.Ordinal))
             _ = OpenTemplateAndFoldersAsync(item.Key[2..], item.Title);
         else if (item.Key.StartsWith(BinKeyPrefix, StringComparison.Ordinal))

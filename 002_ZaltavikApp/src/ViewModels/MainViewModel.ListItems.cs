@@ -57,7 +57,7 @@ public sealed record MainListItem(
     public string StatusKey => DocStatus is { } d ? NoteStatus.Key(d) : string.Empty;
 
     //返却印(要返却かつ手元にあるもの)。
-    public bool ShowReturnMark => DocStatus == DocumentStatus.Approve && ExpectReturn;
+    public bool ShowReturnMark => DocStatus == DocumentStatus.Out && ExpectReturn;
 
     //書類でないメモの Status 行。
     public bool HasFieldStatus => HasStatus && DocStatus is null;

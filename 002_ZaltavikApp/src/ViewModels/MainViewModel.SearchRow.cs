@@ -53,7 +53,7 @@ public sealed class SearchResultRow
                 StatusKey = NoteStatus.Key(status);
                 StatusText = NoteStatus.Label(status);
                 // The quiet return mark applies only to a discussion that has come back.
-                ShowReturnMark = status == DocumentStatus.InProgress && NoteStatus.GetExpectReturn(note);
+                ShowReturnMark = status == DocumentStatus.Out && NoteStatus.GetExpectReturn(note);
             }
             // Missing dates are dropped before the join, so a note with only one date shows no
             // stray separator and one with neither shows an empty line.

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using Zaltavik.App.Sharing;
 using Zaltavik.Core.Models;
 using Zaltavik.Core.Markdown.Editing;
-using Zaltavik.Core.Headings;
 using Zaltavik.Core.Clipboard;
 using Zaltavik.Core.Maintenance;
 using Zaltavik.Core.Clipboard.SmartFolders;
@@ -327,13 +326,13 @@ public sealed partial class MainViewModel : ObservableObject
         _smartFolders = smartFolders;
         smartFolders.Changed += (_, _) => RefreshOnUiThread();
         _sharing = sharing;
-        sharing.Changed += (_, _) => PostToUi(() => RefreshList(preserveSelection: true));
+        sharing.Changed += (_, _) => PostToUi(() => RefreshList(keepSelection: true));
         SearchPage = searchPage;
         // The dashboard gets callbacks instead of this view model: opening a note is
-        // fire-and-forget, and dashboard items are always built as pinned and unflagged.
+        // fire-and-forget, and dashboard items are always built as project documents, never vault ones.
         Dashboard = new ProjectDashboardViewModel(
             note => _ = ShowNoteAsync(note),
-            note => ToNoteListItem(note, flagged: false, pinned: true));
+            note => ToNoteListItem(note, vault: false, project: true));
         searchPage.OpenRequested += (_, result) => GoTo(result);
         _folderService = folderService;
         _vaultFolderService = vaultFolderService;

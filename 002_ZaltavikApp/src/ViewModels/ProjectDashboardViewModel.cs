@@ -121,8 +121,9 @@ public sealed partial class ProjectDashboardViewModel : ObservableObject
             : ProjectBoard.ForOut(_documents);
         Board = columns.Select(column => new BoardColumnItem(
             Loc.T("dashboard.board.columnPrefix").Replace("{0}", column.Key),
-            $"{column.Key} · {column.Status}",
-            EntriesOf(column.Key, column.Status, column.Notes, showPurpose: column.Key == "out"))).ToList();
+            column.Key,
+            EntriesOf(column.Key, column.Key, column.Notes, showPurpose: column.Key == "out"),
+            column.Notes.Count)).ToList();
         RefreshHighlight();
     }
 
@@ -262,10 +263,10 @@ public sealed partial class ProjectDashboardViewModel : ObservableObject
                 Description: Loc.T(c.Kind is { } descKind ? DocumentKinds.LabelKey(descKind) + ".desc" : "dashboard.process.outDesc"),
                 Symbol: c.Kind is { } sym ? FolderNodeViewModel.KindSymbol(sym) : SymbolRegular.Document20,
                 Count: c.Count,
-                IsCurrent: key == SelectedProcess,
-                Command: new RelayCommand(() => SelectedProcess = key == SelectedProcess ? null! : key),
+                IsSelected: key == SelectedProcess,
+                Select: new RelayCommand(() => SelectedProcess = key == SelectedProcess ? null! : key),
                 Accent: Frozen(ColorOf(c.Kind), 0xFF),
-                AccentMuted: Frozen(ColorOf(c.Kind), 0x1F),
+                Tint: Frozen(ColorOf(c.Kind), 0x1F),
                 Bar: c.Kind is { } bk ? BarOf(bk) : []);
         }).ToList();
     }
@@ -276,12 +277,12 @@ public sealed partial class ProjectDashboardViewModel : ObservableObject
     /// </summary>
     private IReadOnlyList<BarSegment> BarOf(DocumentKind kind)
     {
-        // Only Draft, Formal and Final are counted, so OUT documents of this kind appear in the
+        // Only Draft, Working and Done are counted, so OUT documents of this kind appear in the
         // tile count but not in any bar segment.
         var ofKind = _documents.Where(d => ProjectDocumentCounts.KindOf(d, Project, _info) == kind).ToList();
         return new[]
             {
-                DocumentStatus.Draft, DocumentStatus.Formal, DocumentStatus.Final,
+                DocumentStatus.Draft, DocumentStatus.Working, DocumentStatus.Done,
             }.Select(status => new BarSegment(
                 NoteStatus.Key(status), ofKind.Count(d => NoteStatus.Get(d) == status)))
             .ToList();
@@ -292,12 +293,12 @@ public sealed partial class ProjectDashboardViewModel : ObservableObject
     /// </summary>
     private static Color ColorOf(DocumentKind? kind) => kind switch
     {
-        DocumentKind.Lock => Color.FromRgb(0x1F, 0x9D, 0x55),
-        DocumentKind.Base => Color.FromRgb(0x2F, 0x7C, 0xF6),
-        DocumentKind.Burst => Color.FromRgb(0x7C, 0x5C, 0xFC),
-        DocumentKind.Port => Color.FromRgb(0xF0, 0x8A, 0x24),
-        DocumentKind.Pipe => Color.FromRgb(0xD6, 0x40, 0x9F),
-        DocumentKind.Trigger => Color.FromRgb(0x0E, 0xA5, 0xA4),
+        DocumentKind.Decision => Color.FromRgb(0x1F, 0x9D, 0x55),
+        DocumentKind.Note => Color.FromRgb(0x2F, 0x7C, 0xF6),
+        DocumentKind.Analysis => Color.FromRgb(0x7C, 0x5C, 0xFC),
+        DocumentKind.Summary => Color.FromRgb(0xF0, 0x8A, 0x24),
+        DocumentKind.Plan => Color.FromRgb(0xD6, 0x40, 0x9F),
+        DocumentKind.Specification => Color.FromRgb(0x0E, 0xA5, 0xA4),
         _ => Color.FromRgb(0x64, 0x74, 0x8B),
     };
 

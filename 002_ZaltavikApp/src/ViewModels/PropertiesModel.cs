@@ -24,11 +24,11 @@ public sealed record SelectionProperties(
 
         // The "Projects" root counts documents rather than items.
         var isProjectsRoot = node.IsProjectsNode;
-        // Smart folders and "All" are checked first, so they are labeled smart folders even if
+        // Smart folders and their groups are checked first, so they are labeled smart folders even if
         // another flag also holds.
         var typeLabel = node.Kind switch
         {
-            NodeKind.SmartFolder or NodeKind.All => Loc.T("props.type.smartFolder"),
+            NodeKind.SmartFolder or NodeKind.SmartGroup => Loc.T("props.type.smartFolder"),
             _ when node.IsProject => Loc.T("props.type.project"),
             _ when node.IsNotesFolder => Loc.T("props.type.folder"),
             _ => Loc.T("props.type.area"),

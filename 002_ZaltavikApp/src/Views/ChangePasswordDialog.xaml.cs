@@ -1,6 +1,5 @@
 using System.Windows;
 using Zaltavik.Core.Localization;
-using Zaltavik.Core.Security;
 using Wpf.Ui.Controls;
 
 namespace Zaltavik.App.Views;

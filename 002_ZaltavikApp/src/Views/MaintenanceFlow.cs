@@ -114,7 +114,7 @@ public static class MaintenanceFlow
             parts.Add(Loc.T("maintenance.warn.shared"));
         }
 
-        if (item.Warnings.HasFlag(MaintenanceWarning.Linked))
+        if (item.Warnings.HasFlag(MaintenanceWarning.LinkedFrom))
         {
             parts.Add(Loc.T("maintenance.warn.linked"));
         }

@@ -44,7 +44,7 @@ public sealed class NewItemFlow
             ? suggested
             : await StartAsync(destination, preferVault);
         var request = new ItemDialogRequest(
-            ItemDialogMode.Capture,
+            ItemDialogMode.NewFromText,
             windowTitle ?? Loc.T("save.title"),
             Loc.T("common.save"),
             "",
@@ -113,18 +113,16 @@ public sealed class NewItemFlow
     /// </summary>
     private async Task<(Note? Note, string? Error)> TrySaveAsync(ItemDialogResult answer)
     {
-        // The vault may lock while the dialog is open; the save then goes to the personal area of
-        // the focused project instead of failing.
+        // The vault may lock while the dialog is open; the save then goes to the focused project
+        // in Projects instead of failing.
         var destination = !_vault.IsUnlocked && answer.Destination.Area == NoteArea.Vault
-            ? FolderDestination.Of(NoteArea.Personal, _projectFocus.Current)
+            ? FolderDestination.Of(NoteArea.Projects, _projectFocus.Current)
             : answer.Destination;
         try
         {
-            // A short hold expires HoldSeconds after now; otherwise the note is captured with the
-            // title used for both title arguments.
-            var note = answer.ShortHold
-                ? _notes.Hold(answer.Content, $"{destination.PathPrefix}{answer.Title}", DateTimeOffset.UtcNow.AddSeconds(answer.HoldSeconds))
-                : await _notes.CaptureAsync(answer.Content, _settings.Load(), answer.Title, answer.Title, destination.PathPrefix);
+            // The note goes into the chosen area's folder, with the dialog's title and template.
+            var note = await _notes.SaveAsNoteAsync(answer.Content, destination.FolderPath, answer.Title, answer.Template,
+                toVault: destination.Area == NoteArea.Vault, toProjects: destination.Area == NoteArea.Projects);
             return (note, null);
         }
         catch (FolderNotFoundException exception)
@@ -141,7 +139,7 @@ public sealed class NewItemFlow
     /// <summary>
     /// The destination to start from: the one passed in while it can still be used
     /// (not the vault while it is locked); the vault when <paramref name="preferVault"/> and it is
-    /// unlocked; otherwise the personal area of the focused project.
+    /// unlocked; otherwise the focused project in Projects.
     /// </summary>
     private async Task<FolderDestination> StartAsync(FolderDestination? destination, bool preferVault)
     {
@@ -158,6 +156,6 @@ public sealed class NewItemFlow
             return FolderDestination.Of(NoteArea.Vault, string.Empty);
         }
 
-        return FolderDestination.Of(NoteArea.Personal, _projectFocus.Current);
+        return FolderDestination.Of(NoteArea.Projects, _projectFocus.Current);
     }
 }

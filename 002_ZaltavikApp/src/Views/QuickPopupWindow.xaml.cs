@@ -568,7 +568,7 @@ public partial class QuickPopupWindow : FluentWindow
         var fromTextClipboard = fromClipboard ? await ReadClipboardTextAsync() : string.Empty;
         Hide();
         var note = await _createNewItemFlow().ShowForTextAsync(
-            fromTextClipboard, Loc.T("main.newItem"), query, createAsSnippet: true);
+            fromTextClipboard, Loc.T("main.newItem"), query, editableContent: true);
         if (note is not null)
         {
             await _mainWindow.ShowNewNoteAsync(note);
@@ -714,7 +714,7 @@ public partial class QuickPopupWindow : FluentWindow
         }
 
         Hide();
-        var note = await _createNewItemFlow().ShowForTextAsync(item.Text, null, null, createAsSnippet: false);
+        var note = await _createNewItemFlow().ShowForTextAsync(item.Text, null, null, editableContent: false);
         if (note is not null)
         {
             _notifier.Notify(note.IsVault

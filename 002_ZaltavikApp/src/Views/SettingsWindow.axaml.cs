@@ -523,10 +523,10 @@ public partial class SettingsWindow : FluentWindow
 	private static HotkeyModifiers ToModifiers(ModifierKeys keys)
 	{
 		var result = HotkeyModifiers.None;
-		if (keys.HasFlag(ModifierKeys.Control)) result |= HotkeyModifiers.Control;
+		if (keys.HasFlag(ModifierKeys.Control)) result |= HotkeyModifiers.Ctrl;
 		if (keys.HasFlag(ModifierKeys.Alt)) result |= HotkeyModifiers.Alt;
 		if (keys.HasFlag(ModifierKeys.Shift)) result |= HotkeyModifiers.Shift;
-		if (keys.HasFlag(ModifierKeys.Windows)) result |= HotkeyModifiers.Windows;
+		if (keys.HasFlag(ModifierKeys.Windows)) result |= HotkeyModifiers.Win;
 		return result;
 	}
 
@@ -597,7 +597,7 @@ public partial class SettingsWindow : FluentWindow
 		_settings.Hotkeys = _hotkeys.ToDictionary(r => r.Action, r => r.Text);
 
 		var problems = SettingsApplier.DescribeProblems(
-			_applier.Apply(_settings).Where(r => r.Status is HotkeyStatus.InUse or HotkeyStatus.Reserved or HotkeyStatus.Invalid));
+			_applier.Apply(_settings).Where(r => r.Status is HotkeyStatus.InUse or HotkeyStatus.Invalid));
 		if (problems.Count > 0)
 		{
 			// The earlier shortcuts are restored and applied again, so the registered hotkeys

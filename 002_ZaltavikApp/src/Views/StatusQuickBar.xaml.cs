@@ -30,10 +30,10 @@ public partial class StatusQuickBar : UserControl
     {
         return status switch
         {
-            DocumentStatus.Entwurf => SymbolRegular.DocumentEdit24,
-            DocumentStatus.InArbeit => SymbolRegular.Clock24,
-            DocumentStatus.Erledigt => SymbolRegular.CheckmarkCircle16,
-            DocumentStatus.Ausgelagert => SymbolRegular.Archive24,
+            DocumentStatus.Draft => SymbolRegular.DocumentEdit24,
+            DocumentStatus.Working => SymbolRegular.Clock24,
+            DocumentStatus.Done => SymbolRegular.CheckmarkCircle16,
+            DocumentStatus.Out => SymbolRegular.Archive24,
             _ => SymbolRegular.Circle20,
         };
     }

@@ -73,7 +73,7 @@ public partial class WorkspacesDialog : FluentWindow
 
     private async void AddAsync(WorkspaceEditMode mode)
     {
-        var result = WorkspaceEditDialog.Ask(this, _settings, mode: mode);
+        var result = WorkspaceEditDialog.Ask(this, _settings, editing: null, mode: mode);
         if (result == null)
         {
             return;

@@ -60,12 +60,36 @@ public class TextView : FrameworkElement
         VisualLines = lines;
     }
 
+    /// <summary>How far the text is scrolled; visual positions minus this give view coordinates.</summary>
+    public Vector ScrollOffset => new(Box.HorizontalOffset, Box.VerticalOffset);
+
+    /// <summary>
+    /// The point of a 1-based line and column in the scrolled-through text (view coordinates plus
+    /// <see cref="ScrollOffset"/>), at the top or bottom of its line. Before layout it is (0, 0).
+    /// </summary>
+    public Point GetVisualPosition(TextViewPosition position, VisualYPosition yPositionMode)
+    {
+        var line = Document.GetLineByNumber(position.Line);
+        var rect = Box.GetRectFromCharacterIndex(Math.Min(line.Offset + position.Column - 1, line.EndOffset));
+        if (rect.IsEmpty)
+            return new Point();
+        var edge = yPositionMode == VisualYPosition.LineBottom ? rect.BottomLeft : rect.TopLeft;
+        return Box.TranslatePoint(edge, this) + ScrollOffset;
+    }
+
     protected override int VisualChildrenCount => 1;
     protected override Visual GetVisualChild(int index) => Box;
     protected override Size MeasureOverride(Size availableSize) { Box.Measure(availableSize); return Box.DesiredSize; }
     protected override Size ArrangeOverride(Size finalSize) { Box.Arrange(new Rect(finalSize)); return finalSize; }
 
     private sealed record RunContext(TextDocument Document, TextView TextView, VisualLine VisualLine) : ITextRunConstructionContext;
+}
+
+/// <summary>Which edge of a line <see cref="TextView.GetVisualPosition"/> gives.</summary>
+public enum VisualYPosition
+{
+    LineTop,
+    LineBottom
 }
 
 public sealed class VisualLine
