@@ -70,7 +70,8 @@ internal sealed class CompletionPopup
         foreach (var entry in entries)
             _list.Items.Add(new ListBoxItem { Content = RowFor(entry), Tag = entry, Focusable = false });
         _list.SelectedIndex = entries.Count > 0 ? 0 : -1;
-        _list.ScrollIntoView(_list.SelectedItem);
+        if (_list.SelectedItem is { } first)
+            _list.ScrollIntoView(first);
 
         var position = _textView.GetVisualPosition(new TextViewPosition(line, column), VisualYPosition.LineBottom) - _textView.ScrollOffset;
         _popup.HorizontalOffset = position.X;

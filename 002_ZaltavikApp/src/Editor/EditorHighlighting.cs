@@ -131,7 +131,7 @@ public static class EditorHighlighting
         (@"/\*.*?(\*/|$)", Comment),
         (QuotedStrings, Text),
         (@"@[\w-]+", Keyword),
-        (@"--?[\w-]+(?=\s*:)|\b[a-z][\w-]*(?=\s*:\s*[^\s{])", Property),
+        (@"(?<=(^|[{;])\s*)-{0,2}[a-z][\w-]*(?=\s*:)", Property),
         (@"#[0-9a-f]{3,8}\b|-?\b\d+(\.\d+)?(px|em|rem|%|vh|vw|pt|s|ms|deg|fr)?", Number),
         (@"![\w]+", Keyword));
 

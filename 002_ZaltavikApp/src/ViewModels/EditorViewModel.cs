@@ -321,7 +321,7 @@ public sealed partial class EditorViewModel : ObservableObject
             return;
         }
 
-        // The hint appears once an open or in-review project note has gone 30 days without change.
+        // The hint appears once a draft or working project note has gone 30 days without change.
         if (NoteStatus.StaleDays(note, DateTime.Now, 30) is { } days)
         {
             StatusHint = Loc.F("status.stale", days);

@@ -458,7 +458,7 @@ public sealed partial class MainViewModel : ObservableObject
 				return;
 
 			await Editor.CloseAsync();
-			// A hand-off is written only when its details are supplied. Otherwise HandedOff is set
+			// A hand-off is written only when its details are supplied. Otherwise Out is set
 			// like any other status.
 			var note = status == DocumentStatus.Out && handOff is not null
 				? await _projectNoteService.HandOffAsync(PathOf(item), handOff)
