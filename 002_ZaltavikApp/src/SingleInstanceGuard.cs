@@ -1,80 +1,78 @@
 namespace Zaltavik.App;
 
 /// <summary>
-/// Keeps the shell down to one instance and lets later launches ask it to
-/// show its window instead of starting another copy.
+/// Keeps the shell down to one instance and lets a later launch that has work to do take
+/// over from the running one.
 /// </summary>
 public sealed class SingleInstanceGuard : IDisposable
 {
     /// <summary>
-    /// Commands a later launch can ask the running instance to carry out.
+    /// The "Global\" prefix shares the name across all sessions, so the machine runs one instance.
     /// </summary>
-    public static readonly IReadOnlyList<string> Commands = ["new-note", "settings", "workspaces"];
+    public const string GlobalInstanceName = @"Global\Zaltavik";
 
-    private readonly List<EventWaitHandle> _commandSignals = [];
-    private readonly string _name;
+    /// <summary>
+    /// The "Local\" prefix scopes the name to the current session, so other user sessions each
+    /// get their own instance.
+    /// </summary>
+    public const string LocalInstanceName = @"Local\Zaltavik";
+
+    /// <summary>How long a later launch waits for the running instance to hand over.</summary>
+    private static readonly TimeSpan TakeoverTimeout = TimeSpan.FromSeconds(20);
+
     private readonly Mutex _mutex;
-    private readonly EventWaitHandle _showSignal;
-    private readonly List<RegisteredWaitHandle> _registrations = [];
+    private readonly EventWaitHandle _takeoverSignal;
+    private RegisteredWaitHandle? _registration;
+    private bool _owned;
     private bool _disposed;
 
     public SingleInstanceGuard(string name)
     {
-        _name = name;
-
-        // The "Local\" prefix scopes the name to the current session, so other user sessions each
-        // get their own instance.
-        _mutex = new Mutex(true, $@"Local\{name}", out var isFirstInstance);
-        IsFirstInstance = isFirstInstance;
+        _mutex = new Mutex(false, name);
 
         // Auto-reset means one Set wakes one wait and then clears, so each request fires the
         // handler once.
-        _showSignal = new EventWaitHandle(false, EventResetMode.AutoReset, $@"Local\{name}.Show");
-
-        if (IsFirstInstance)
-        {
-            // Handlers run on thread-pool threads, so subscribers have to marshal onto the UI
-            // thread themselves.
-            _registrations.Add(ThreadPool.RegisterWaitForSingleObject(
-                _showSignal, (_, _) => ShowRequested?.Invoke(this, EventArgs.Empty), null, -1, false));
-
-            foreach (var command in Commands)
-            {
-                // Only the first instance keeps these handles open; a later launch opens one
-                // briefly by name just to set it.
-                var signal = CommandSignal(command);
-                _commandSignals.Add(signal);
-                _registrations.Add(ThreadPool.RegisterWaitForSingleObject(
-                    signal, (_, _) => CommandRequested?.Invoke(this, command), null, -1, false));
-            }
-        }
+        _takeoverSignal = new EventWaitHandle(false, EventResetMode.AutoReset, name + ".Takeover");
     }
 
-    public bool IsFirstInstance { get; }
+    /// <summary>
+    /// Raised in the owning instance when a later launch asks it to hand over. Handlers run on
+    /// thread-pool threads, so subscribers have to marshal onto the UI thread themselves.
+    /// </summary>
+    public event EventHandler? TakeoverRequested;
 
-    public event EventHandler? ShowRequested;
+    /// <summary>Takes the name when no other instance holds it.</summary>
+    public bool Acquire() => Own(TimeSpan.Zero);
 
-    /// <summary>Raised when a later launch asked for one of <see cref="Commands"/>.</summary>
-    public event EventHandler<string>? CommandRequested;
-
-    public void SignalFirstInstance() => _showSignal.Set();
-
-    /// <summary>Asks the first instance to run <paramref name="command"/>, or just to show itself.</summary>
-    public void SignalFirstInstance(string command)
+    /// <summary>Asks the running instance to hand over, then waits for it to give up the name.</summary>
+    public bool WaitForTakeover()
     {
-        // An unknown command falls back to a plain show request rather than failing.
-        if (!Commands.Contains(command))
-        {
-            SignalFirstInstance();
-            return;
-        }
-
-        using var signal = CommandSignal(command);
-        signal.Set();
+        _takeoverSignal.Set();
+        return Own(TakeoverTimeout);
     }
 
-    private EventWaitHandle CommandSignal(string command) =>
-        new(false, EventResetMode.AutoReset, $@"Local\{_name}.Command.{command}");
+    private bool Own(TimeSpan timeout)
+    {
+        try
+        {
+            _owned = _mutex.WaitOne(timeout);
+        }
+        catch (AbandonedMutexException)
+        {
+            // The previous owner ended without releasing the name; the wait still acquired it.
+            _owned = true;
+        }
+
+        if (_owned)
+        {
+            // A request no owner consumed (one sent while the name was free) is cleared, so the new
+            // owner does not hand over to nobody.
+            _takeoverSignal.Reset();
+            _registration = ThreadPool.RegisterWaitForSingleObject(
+                _takeoverSignal, (_, _) => TakeoverRequested?.Invoke(this, EventArgs.Empty), null, -1, false);
+        }
+        return _owned;
+    }
 
     public void Dispose()
     {
@@ -82,20 +80,16 @@ public sealed class SingleInstanceGuard : IDisposable
 
         _disposed = true;
 
-        // Waits are unregistered before their handles are disposed, so no callback fires on a
+        // The wait is unregistered before its handle is disposed, so no callback fires on a
         // closed handle.
-        foreach (var registration in _registrations)
-            registration.Unregister(null);
-
-        foreach (var signal in _commandSignals)
-            signal.Dispose();
+        _registration?.Unregister(null);
 
         // Only the owner may release the mutex; releasing it from a non-owning instance would
         // throw.
-        if (IsFirstInstance)
+        if (_owned)
             _mutex.ReleaseMutex();
 
-        _showSignal.Dispose();
+        _takeoverSignal.Dispose();
         _mutex.Dispose();
     }
 }

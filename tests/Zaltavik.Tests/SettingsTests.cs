@@ -21,23 +21,29 @@ public sealed class SettingsTests : IDisposable
         Assert.False(File.Exists(file));
 
         var work = new Workspace("Work", In("w")) { McpTagNewNotes = true };
-        await service.SaveAsync(new AppSettings
+        var settings = new AppSettings
         {
             Theme = AppTheme.Dark, Language = "hr", ActiveWorkspace = "Work", Workspaces = [work],
-            Hotkeys = new() { [AppSettings.LockVaultAction] = "Ctrl+L" },
-        });
+            Hotkeys = new() { [AppSettings.LockVaultAction] = "Ctrl+L" }, MultiInstanceMode = MultiInstanceMode.Global,
+        };
+        await service.SaveAsync(settings);
+        Assert.Same(settings, service.Current);
 
         var json = File.ReadAllText(file);
         Assert.Contains("\"Theme\": \"Dark\"", json);
         Assert.DoesNotContain("RootFolder", json);
-        var back = await new SettingsService(file).LoadAsync();
-        Assert.Equal((AppTheme.Dark, "hr", In("w")), (back.Theme, back.Language, back.RootFolder));
+        var reader = new SettingsService(file);
+        var back = await reader.LoadAsync();
+        Assert.Same(back, reader.Current);
+        Assert.Equal((AppTheme.Dark, "hr", In("w"), MultiInstanceMode.Global),
+            (back.Theme, back.Language, back.RootFolder, back.MultiInstanceMode));
         Assert.Equal([AppSettings.LockVaultAction], back.Hotkeys.Keys);
         var saved = Assert.Single(back.Workspaces);
         Assert.Equal((work.Id, true, true, true), (saved.Id, saved.McpEnabled, saved.McpAllowEdit, saved.McpTagNewNotes));
 
         File.WriteAllText(file, "{ \"Theme\": ");
         Assert.Equal(AppTheme.System, (await service.LoadAsync()).Theme);
+        Assert.Equal(AppTheme.System, service.Current.Theme);
         Assert.True(File.Exists(file + ".bad"));
         Assert.False(File.Exists(file));
     }

@@ -94,4 +94,5 @@ public sealed class AppSettings
     public int NetworkSharingDefaultExpiryMinutes { get; set; } = 5;
     public bool NetworkSharingRevokeOnExit { get; set; }
     public List<Workspace> Workspaces { get; set; } = [];
+    public MultiInstanceMode MultiInstanceMode { get; set; }
 }

@@ -25,8 +25,14 @@ public sealed class SettingsService : ISettingsService
         _filePath = filePath;
     }
 
-    /// <summary>Returns the settings file or fresh defaults.</summary>
-    public async Task<AppSettings> LoadAsync(CancellationToken cancellationToken = default)
+    /// <inheritdoc />
+    public AppSettings Current { get; private set; } = new();
+
+    /// <summary>Returns the settings file or fresh defaults, and keeps them as <see cref="Current"/>.</summary>
+    public async Task<AppSettings> LoadAsync(CancellationToken cancellationToken = default) =>
+        Current = await ReadAsync(cancellationToken);
+
+    private async Task<AppSettings> ReadAsync(CancellationToken cancellationToken)
     {
         // A missing file is a first run, not an error; nothing is created until SaveAsync.
         if (!File.Exists(_filePath))
@@ -68,6 +74,7 @@ public sealed class SettingsService : ISettingsService
         // Called only after the stream is disposed, so the temporary file is fully flushed and
         // closed before it replaces the target.
         await ReplaceAsync(tempPath, cancellationToken);
+        Current = settings;
     }
 
     private async Task ReplaceAsync(string tempPath, CancellationToken cancellationToken)
