@@ -72,10 +72,11 @@ public partial class App : Application
         _instanceGuard = new SingleInstanceGuard(instanceName);
         var secondLaunch = !_instanceGuard.Acquire();
         // The history pipe is claimed before the second-launch check, so the handoff from a
-        // restarting process is consumed even by an instance that then waits for takeover.
-        e.Args.FirstOrDefault(a => a.StartsWith(HistoryPipeArgument, StringComparison.Ordinal))
-            ?.Substring(HistoryPipeArgument.Length)
-            ?.Apply(name => HistoryHandoff.Claim(name));
+        // restarting process is consumed even by an instance that then waits for takeover. The
+        // entries are restored once the history exists.
+        var historyPipe = e.Args.FirstOrDefault(a => a.StartsWith(HistoryPipeArgument, StringComparison.Ordinal))
+            ?.Substring(HistoryPipeArgument.Length);
+        var handedOff = historyPipe is null ? [] : HistoryHandoff.Claim(historyPipe);
         // A plain second launch with none of the main-window, command or popup arguments just
         // exits and leaves the running instance alone. A "--background" restart also lands here if
         // it could not acquire the guard.
@@ -103,6 +104,13 @@ public partial class App : Application
         // The container is built only after the instance question is settled, so a process that
         // quits early never creates singletons such as the logger or the clipboard monitor.
         _services = BuildServices();
+        // A later launch with one of those arguments asks this instance to hand over: pending
+        // edits are saved and the process exits, which frees the guard for the new one.
+        _instanceGuard.TakeoverRequested += (_, _) => Dispatcher.BeginInvoke(async () =>
+        {
+            await _services!.GetRequiredService<MainWindow>().FlushEditsAsync();
+            Shutdown();
+        });
 
         var settings = _services.GetRequiredService<ISettingsService>();
         // This loads again through the container's own SettingsService instance; the startup
@@ -112,19 +120,18 @@ public partial class App : Application
         var logger = _services.GetRequiredService<IAppLogger>();
         // Error handling is installed right after the logger exists, so every later startup step
         // reports through it.
-        _services.GetRequiredService<GlobalErrorHandling>().Install(this);
-        logger.Information("Zaltavik started.");
+        _services.GetRequiredService<GlobalErrorHandling>().Attach(this);
+        logger.Info("Zaltavik started.");
 
         // From here on, closing windows never ends the process; only an explicit Shutdown does,
         // which is what a tray app needs.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
-        // The theme is applied before Loc.Set and the density after it; keep ApplyTheme first if
-        // density resources depend on the theme dictionaries.
-        _services.GetRequiredService<ThemeService>().ApplyTheme(settings.Current.Theme);
-        Loc.Set(settings.Current.Language);
-        _services.GetRequiredService<ThemeService>().ApplyDensity(settings.Current.Density);
+        // The theme is applied before the language is initialised.
+        _services.GetRequiredService<ThemeService>().Apply(settings.Current.Theme);
+        Loc.Initialize(settings.Current.Language);
 
         var history = _services.GetRequiredService<IClipboardHistory>();
+        history.Restore(handedOff);
         var monitor = _services.GetRequiredService<ClipboardMonitor>();
         // The handler is attached before the monitor may start, so no capture is raised with
         // nobody listening.
@@ -134,10 +141,10 @@ public partial class App : Application
         var enabled = settings.Current.ClipboardManagerEnabled;
         // The switch is applied whether the manager is enabled or not; only Start below depends on
         // the flag.
-        _services.GetRequiredService<ClipboardManagerSwitch>().Apply(enabled);
+        _services.GetRequiredService<ClipboardManagerSwitch>().Set(enabled);
         var tray = _services.GetRequiredService<TrayIconController>();
-        // Posted through the dispatcher because the request may be raised off the UI thread.
-        tray.OpenMainWindowRequested += (_, _) => Dispatcher.BeginInvoke(new Action(tray.OpenMainWindow));
+        // The tray icon and its menu are the app's resident surface, shown on every start.
+        tray.Show();
 
         if (enabled)
         {
@@ -179,30 +186,29 @@ public partial class App : Application
             }
         }
 
-        var bin = _services.GetRequiredService<ProjectRecycleBin>();
-        // The retention is stored on the bin before the purge starts, and the same value is passed
-        // explicitly.
-        bin.RetentionDays = settings.Current.RecycleBinRetentionDays;
-        // Fire-and-forget: startup does not wait for purging, and IO failures inside it are
-        // swallowed.
-        _ = PurgeRecycleBinsAsync(bin.RetentionDays);
-
-        await _services.GetRequiredService<ProjectInfoService>().EnsureComputerNameAsync();
-
         _services.GetRequiredService<HotkeyManager>().Pressed += OnHotkeyPressed;
         // Hotkey conflicts are shown in a modal box that blocks the rest of startup until the user
         // dismisses it.
-        ReportHotkeyProblems(_services.GetRequiredService<HotkeyManager>().Register(settings.Current.Hotkeys));
-        await _services.GetRequiredService<RootFolderSetup>().EnsureSetUpAsync();
+        ReportHotkeyProblems(_services.GetRequiredService<HotkeyManager>().RegisterAll(settings.Current.Hotkeys));
+        // Without a root folder nothing can be read or written, so cancelling the first-run choice
+        // ends the app; the next start asks again.
+        if (await _services.GetRequiredService<RootFolderSetup>().RunAsync() is null)
+        {
+            Shutdown();
+            return;
+        }
+
+        // The recycle bins live under the root folder, so they are purged once it is set.
+        // Fire-and-forget: startup does not wait for purging, and IO failures inside it are
+        // swallowed.
+        _ = PurgeRecycleBinsAsync(settings.Current.RecycleBinDays);
 
         // The index is rebuilt in full before the watcher starts, so watcher events only apply to
         // an index that is already complete.
-        await _services.GetRequiredService<NoteIndex>().RebuildAsync(CancellationToken.None);
+        await _services.GetRequiredService<NoteIndex>().ReloadAsync(CancellationToken.None);
         _services.GetRequiredService<NotesWatcher>().Start();
-        _services.GetRequiredService<IPinnedClipboardStore>().Load();
-        // Unpaused only after the pinned store has loaded. Paused is set here and not in Start, so
-        // events from the load window are not acted on.
-        _services.GetRequiredService<NotesWatcher>().Paused = false;
+        // Pinned entries are restored into the history from their store files.
+        await _services.GetRequiredService<ClipboardPinService>().LoadAsync();
 
         StartVaultAutoLock();
         // Queued rather than awaited, so startup finishes before the main window applies settings.
@@ -310,7 +316,7 @@ public partial class App : Application
 
             // The factory resolves a fresh transient flow on each call.
             var created = await _services.GetRequiredService<Func<NewItemFlow>>()()
-                .ShowForTextAsync(content, Loc.T("main.newItem"), snippet: true);
+                .ShowForTextAsync(content, Loc.T("main.newItem"), editableContent: true);
             if (created is not null)
             {
                 await _services.GetRequiredService<MainWindow>().ShowNewNoteAsync(created);
@@ -403,15 +409,16 @@ public partial class App : Application
             sp.GetRequiredService<NoteSerializer>()));
         services.AddSingleton(sp => new ProjectHistory(
             () => sp.GetRequiredService<RootFolderPaths>().Projects,
-            authorKind: HistoryAuthorKind.Local,
-            serializer: sp.GetRequiredService<NoteSerializer>()));
+            areaRootIsProject: false,
+            serializer: sp.GetRequiredService<NoteSerializer>(),
+            kind: HistoryAuthorKind.User));
         services.AddSingleton(sp => new MaintenanceService(
             sp.GetRequiredService<ProjectRecycleBin>(),
             sp.GetRequiredKeyedService<INoteRepository>("projects"),
             sp.GetRequiredService<ProjectHistory>()));
         services.AddKeyedSingleton<INoteRepository>("projects", (sp, _) => new NoteRepository(
             AreaPathResolver.ForProjects(sp.GetRequiredService<RootFolderPaths>()),
-            sp.GetRequiredService<NoteSerializer>(), backups: true,
+            sp.GetRequiredService<NoteSerializer>(), isProject: true,
             author: sp.GetRequiredService<INoteAuthor>(),
             history: sp.GetRequiredService<ProjectHistory>()));
         services.AddKeyedSingleton<INoteFolderService>("projects", (sp, _) => new NoteFolderService(
@@ -428,8 +435,8 @@ public partial class App : Application
             sp.GetRequiredKeyedService<INoteRepository>("projects"),
             sp.GetRequiredKeyedService<INoteFolderService>("projects"),
             sp.GetRequiredService<NoteIndex>(),
-            includeLinkedNotes: true,
-            mcpAutoTag: sp.GetRequiredService<McpAutoTag>()));
+            isProject: true,
+            autoTag: sp.GetRequiredService<McpAutoTag>()));
         services.AddSingleton<McpAutoTag>();
         services.AddSingleton<McpProjectFocus>();
         services.AddSingleton<ProjectInfoService>();
@@ -503,7 +510,7 @@ public partial class App : Application
             new MarkdownHtmlRenderer.CodeHighlighter(SharingHighlighter.Highlight),
             mermaidScriptUrl: "/a/mermaid.min.js",
             logoUrl: "/a/logo.png",
-            repositories: new Dictionary<NoteArea, INoteRepository>
+            otherRepositories: new Dictionary<NoteArea, INoteRepository>
             {
                 [NoteArea.Projects] = sp.GetRequiredKeyedService<INoteRepository>("projects")
             }));
@@ -515,8 +522,8 @@ public partial class App : Application
             sp.GetRequiredService<INoteRepository>(),
             sp.GetRequiredService<INoteFolderService>(),
             sp.GetRequiredService<NoteIndex>(),
-            includeLinkedNotes: false,
-            mcpAutoTag: sp.GetRequiredService<McpAutoTag>()));
+            isProject: false,
+            autoTag: sp.GetRequiredService<McpAutoTag>()));
         // GetService is used for the vault service, so the clipboard note service also works when
         // it is null.
         services.AddSingleton(sp => new ClipboardNoteService(

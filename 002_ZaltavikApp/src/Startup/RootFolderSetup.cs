@@ -81,7 +81,7 @@ public sealed class RootFolderSetup
         await _rootFolderService.EnsureStructureAsync(settings.RootFolder);
         var folder = WorkspaceCatalog.GetActive(settings);
         if (folder is not null)
-            await WorkspaceMarker.WriteAsync(settings.RootFolder!, folder.Id, folder.Name, owned: false);
+            await WorkspaceMarker.WriteAsync(settings.RootFolder!, folder.Id, folder.Name, adopt: false);
         // Settings are saved before paths are published, so services reading the paths see a root
         // that is persisted.
         await _settingsService.SaveAsync(settings);

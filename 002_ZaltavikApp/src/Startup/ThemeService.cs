@@ -11,7 +11,7 @@ namespace Zaltavik.App.Startup;
 /// </summary>
 public sealed class ThemeService
 {
-    private AppTheme _theme = AppTheme.FollowWindows;
+    private AppTheme _theme = AppTheme.System;
 
     /// <summary>Creates the service.</summary>
     public ThemeService()
@@ -20,7 +20,7 @@ public sealed class ThemeService
         {
             // Only General preference changes matter and only when following Windows; the event
             // arrives on a system thread, hence the dispatcher.
-            if (e.Category == UserPreferenceCategory.General && _theme == AppTheme.FollowWindows)
+            if (e.Category == UserPreferenceCategory.General && _theme == AppTheme.System)
                 System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => Refresh(false));
         };
     }
@@ -41,7 +41,7 @@ public sealed class ThemeService
     private void Refresh(bool force = false)
     {
         var dark = _theme == AppTheme.Dark
-            || (_theme == AppTheme.FollowWindows && WindowsUsesDarkApps());
+            || (_theme == AppTheme.System && WindowsUsesDarkApps());
         // Forced refreshes reapply resources even with no theme change, but Changed fires only on
         // an actual light/dark switch.
         if (!force && dark == IsDark)

@@ -124,7 +124,7 @@ public sealed class NewItemFlow
             // title used for both title arguments.
             var note = answer.ShortHold
                 ? _notes.Hold(answer.Content, $"{destination.PathPrefix}{answer.Title}", DateTimeOffset.UtcNow.AddSeconds(answer.HoldSeconds))
-                : await _notes.CaptureAsync(answer.Content, _settings.Load(), answer.Title, answer.Title, destination.PathPrefix);
+                : await _notes.CaptureAsync(answer.Content, _settings.Current, answer.Title, answer.Title, destination.PathPrefix);
             return (note, null);
         }
         catch (FolderNotFoundException exception)

@@ -597,7 +597,7 @@ public partial class SettingsWindow : FluentWindow
 		_settings.Hotkeys = _hotkeys.ToDictionary(r => r.Action, r => r.Text);
 
 		var problems = SettingsApplier.DescribeProblems(
-			_applier.Apply(_settings).Where(r => r.Status is HotkeyStatus.InUse or HotkeyStatus.Reserved or HotkeyStatus.Invalid));
+			_applier.Apply(_settings).Where(r => r.Status is HotkeyStatus.InUse or HotkeyStatus.Invalid));
 		if (problems.Count > 0)
 		{
 			// The earlier shortcuts are restored and applied again, so the registered hotkeys
