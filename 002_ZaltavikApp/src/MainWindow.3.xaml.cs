@@ -367,7 +367,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 await MoveFolderWithinAreaAsync(node, target.FolderPath);
             return;
         }
-        var (error, _, broken) = await _viewModel.MoveFolderToOtherAreaAsync(node, target.FolderPath);
+        var (error, _, broken) = await _viewModel.PlaceNoteAsync(node, target.FolderPath);
         ShowError(error);
         if (error is not null) return;
         ShowToast(Loc.T("main.folderMoved"));
@@ -541,7 +541,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     {
         if (NodeOf(sender) is not { IsProject: true } node) return;
         var current = await _viewModel.GetProjectInfoAsync(node);
-        var edited = ProjectPropertiesDialog.Ask(this, current);
+        var edited = ProjectPropertiesDialog.Ask(this, current, false);
         if (edited is null || !MainViewModel.ProjectPropertiesChanged(current, edited)) return;
         var purgeBin = false;
         // Turning Trash off with items inside asks Yes/No/Cancel. No purges those items, Yes keeps

@@ -189,7 +189,7 @@ public partial class MainWindow : FluentWindow
         var rewritten = 0;
         var error = await RunOverItemsAsync(notes, Loc.T("progress.moving"), async note =>
         {
-            (string? error, AreaMoveResult? result) = await _viewModel.MoveNoteBetweenAreasAsync(note, toProjects, target);
+            (string? error, AreaMoveResult? result) = await _viewModel.MoveNoteAreaAsync(toProjects, note, target);
             if (result is not null)
             {
                 rewritten += result.LinksRewritten;
@@ -286,7 +286,7 @@ public partial class MainWindow : FluentWindow
             message = await RunWithWaitCursorAsync(() => _viewModel.ChangeVaultPasswordAsync(change.OldPassword, change.NewPassword));
             if (message is null)
             {
-                var done = new MessageBox { Title = Loc.T("main.passwordChangedTitle"), Content = Loc.T("main.passwordChangedBody"), CloseButtonText = Loc.T("common.ok") };
+                var done = new Wpf.Ui.Controls.MessageBox { Title = Loc.T("main.passwordChangedTitle"), Content = Loc.T("main.passwordChangedBody"), CloseButtonText = Loc.T("common.ok") };
                 done.Owner = owner;
                 await done.ShowDialogAsync();
                 return;

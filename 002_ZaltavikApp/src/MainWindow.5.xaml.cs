@@ -287,8 +287,8 @@ public partial class MainWindow : FluentWindow
             editor.NewFieldDefinition,
             editor.NewFieldIsDefault,
             editor.IsOpenNoteInVault || editor.IsTemplateOpen,
-            allowService: true,
-            validate: name => name.Length == 0 ? null : editor.ValidateFieldName(name, null));
+            typeEditable: true,
+            validateName: name => name.Length == 0 ? null : editor.ValidateFieldName(name, null));
         if (edit is not null)
         {
             editor.NewFieldName = edit.Name;
@@ -312,7 +312,7 @@ public partial class MainWindow : FluentWindow
             field.IsDefault,
             editor.IsOpenNoteInVault || editor.IsTemplateOpen,
             field.Kind == FieldKind.Text && !TaskProgress.IsProgressField(field.Name),
-            validate: name => name == field.Name ? null : editor.ValidateFieldName(name, field));
+            validateName: name => name == field.Name ? null : editor.ValidateFieldName(name, field));
         if (edit is not null)
         {
             editor.ApplyFieldProperties(field, edit.Name, edit.Definition, edit.IsDefault);

@@ -353,7 +353,7 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
         // Focus mode ends by itself when the open note closes.
         _viewModel.Editor.PropertyChanged += (_, e) =>
         {
-            if (_focusMode && e.PropertyName == nameof(NoteEditorViewModel.IsNoteOpen)
+            if (_focusMode && e.PropertyName == nameof(EditorViewModel.IsNoteOpen)
                 && !_viewModel.Editor.IsNoteOpen)
             {
                 ExitFocusMode();
