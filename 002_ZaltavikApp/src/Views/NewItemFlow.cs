@@ -125,7 +125,7 @@ public sealed class NewItemFlow
                 toVault: destination.Area == NoteArea.Vault, toProjects: destination.Area == NoteArea.Projects);
             return (note, null);
         }
-        catch (FolderNotFoundException exception)
+        catch (System.IO.DirectoryNotFoundException exception)
         {
             return (null, exception.Message);
         }
