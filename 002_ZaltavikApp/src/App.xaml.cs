@@ -187,9 +187,10 @@ public partial class App : Application
         }
 
         _services.GetRequiredService<HotkeyManager>().Pressed += OnHotkeyPressed;
-        // Hotkey conflicts are shown in a modal box that blocks the rest of startup until the user
-        // dismisses it.
-        ReportHotkeyProblems(_services.GetRequiredService<HotkeyManager>().RegisterAll(settings.Current.Hotkeys));
+        // The saved settings go into the running services (history size, secret clear time, vault
+        // auto-lock, popup) and the hotkeys are registered. Hotkey conflicts are shown in a modal
+        // box that blocks the rest of startup until the user dismisses it.
+        ReportHotkeyProblems(_services.GetRequiredService<SettingsApplier>().Apply(settings.Current));
         // Without a root folder nothing can be read or written, so cancelling the first-run choice
         // ends the app; the next start asks again.
         if (await _services.GetRequiredService<RootFolderSetup>().RunAsync() is null)
