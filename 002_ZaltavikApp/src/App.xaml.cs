@@ -187,10 +187,6 @@ public partial class App : Application
         }
 
         _services.GetRequiredService<HotkeyManager>().Pressed += OnHotkeyPressed;
-        // The saved settings go into the running services (history size, secret clear time, vault
-        // auto-lock, popup) and the hotkeys are registered. Hotkey conflicts are shown in a modal
-        // box that blocks the rest of startup until the user dismisses it.
-        ReportHotkeyProblems(_services.GetRequiredService<SettingsApplier>().Apply(settings.Current));
         // Without a root folder nothing can be read or written, so cancelling the first-run choice
         // ends the app; the next start asks again.
         if (await _services.GetRequiredService<RootFolderSetup>().RunAsync() is null)
@@ -198,6 +194,12 @@ public partial class App : Application
             Shutdown();
             return;
         }
+
+        // The saved settings go into the running services (history size, secret clear time, vault
+        // auto-lock, popup) once the root folder is set, and the hotkeys are registered. Hotkey
+        // conflicts are shown in a modal box that blocks the rest of startup until the user
+        // dismisses it.
+        ReportHotkeyProblems(_services.GetRequiredService<SettingsApplier>().Apply(settings.Current));
 
         // The recycle bins live under the root folder, so they are purged once it is set.
         // Fire-and-forget: startup does not wait for purging, and IO failures inside it are
