@@ -52,7 +52,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>Zda projekt pouziva kos.</summary>
     public Task<bool> ProjectUsesBinAsync(FolderNodeViewModel project) =>
-        _maintenance.UsesBinAsync(project.FolderPath + "/");
+        _maintenance.UsesBinAsync(project.FolderPath + "/" + Zaltavik.Core.Storage.ProjectInfoFile.FileName);
 
     /// <summary>
     /// Kandidati udrzby projektu pro zadane lhuty (kategorie -> dny).
