@@ -27,7 +27,6 @@ public sealed class TextDocument
     public event EventHandler? TextChanged;
 
     public string Text { get => _text; set => Replace(0, _text.Length, value); }
-    public int TextLength => _text.Length;
     public int LineCount => LineStarts.Count;
 
     public UndoStack UndoStack { get; } = new();

@@ -14,8 +14,6 @@ public interface IVisualLineTransformer
 
 public interface ITextRunConstructionContext
 {
-    TextDocument Document { get; }
-    TextView TextView { get; }
     VisualLine VisualLine { get; }
 }
 
@@ -39,25 +37,19 @@ public class TextView : FrameworkElement
 
     public IList<IVisualLineTransformer> LineTransformers { get; } = new List<IVisualLineTransformer>();
 
-    /// <summary>The lines built by the last <see cref="Redraw"/>, one per document line.</summary>
-    public IReadOnlyList<VisualLine> VisualLines { get; private set; } = [];
-
     internal System.Windows.Controls.TextBox Box { get; } = new() { AcceptsReturn = true, AcceptsTab = true, BorderThickness = new Thickness(0) };
 
     /// <summary>Rebuilds every line in the text box's font and colour, then runs each transformer on it in order.</summary>
     public void Redraw()
     {
         var typeface = new Typeface(Box.FontFamily, Box.FontStyle, Box.FontWeight, Box.FontStretch);
-        var lines = new List<VisualLine>(Document.LineCount);
         for (var number = 1; number <= Document.LineCount; number++)
         {
             var line = new VisualLine(Document.GetLineByNumber(number), new VisualLineElementTextRunProperties(typeface, Box.Foreground));
-            var context = new RunContext(Document, this, line);
+            var context = new RunContext(line);
             foreach (var transformer in LineTransformers)
                 transformer.Transform(context, line.ElementList);
-            lines.Add(line);
         }
-        VisualLines = lines;
     }
 
     /// <summary>How far the text is scrolled; visual positions minus this give view coordinates.</summary>
@@ -82,7 +74,7 @@ public class TextView : FrameworkElement
     protected override Size MeasureOverride(Size availableSize) { Box.Measure(availableSize); return Box.DesiredSize; }
     protected override Size ArrangeOverride(Size finalSize) { Box.Arrange(new Rect(finalSize)); return finalSize; }
 
-    private sealed record RunContext(TextDocument Document, TextView TextView, VisualLine VisualLine) : ITextRunConstructionContext;
+    private sealed record RunContext(VisualLine VisualLine) : ITextRunConstructionContext;
 }
 
 /// <summary>Which edge of a line <see cref="TextView.GetVisualPosition"/> gives.</summary>
@@ -102,7 +94,6 @@ public sealed class VisualLine
     }
 
     public DocumentLine FirstDocumentLine { get; }
-    public IReadOnlyList<VisualLineElement> Elements => ElementList;
     internal List<VisualLineElement> ElementList { get; } = [];
 }
 
