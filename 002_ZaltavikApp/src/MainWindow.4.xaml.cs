@@ -100,13 +100,13 @@ public partial class MainWindow : FluentWindow
     async Task SetStatusSelectedAsync(DocumentStatus status)
     {
         HandOff? handOff = null;
-        // Documents already at the target are skipped; a freeze always goes through, it may carry a new purpose.
+        // Documents already at the target are skipped; a hand-off (Out) always goes through, it may carry a new purpose.
         List<MainListItem> targets = [.. SelectedDocuments().Where(d => status == DocumentStatus.Out || d.DocStatus != status)];
         if (targets.Count == 0)
         {
             return;
         }
-        // A freeze carries one purpose, asked once for the selection. Reopening needs none.
+        // A hand-off carries one purpose, asked once for the selection. Other statuses need none.
         if (status == DocumentStatus.Out && (handOff = AskHandOff(ProjectOf(targets[0]), current: null)) is null)
         {
             return;

@@ -63,7 +63,7 @@ public static class NoteStatus
     public static bool IsClosed(Note note) => IsClosed(Get(note), GetExpectReturn(note));
 
     /// <summary>
-    /// Draft and Ready are never closed, nor is Out while a return is expected.
+    /// Draft, Working and Done are never closed, nor is Out while a return is expected.
     /// </summary>
     public static bool IsClosed(DocumentStatus status, bool expectReturn)
         => status == DocumentStatus.Obsolete || status == DocumentStatus.Out && !expectReturn;
