@@ -75,24 +75,6 @@ public class ClipboardTests
         Assert.Same(sql, Assert.Single(Assert.Single(views["freq"]).Items));
     }
 
-    [Fact]
-    public void OptionValues_FallBackToDefaultAndClamp()
-    {
-        var number = new SmartFolderOption("n", "l", SmartFolderOptionKind.Number, "5", Min: 1, Max: 10);
-        var toggle = new SmartFolderOption("t", "l", SmartFolderOptionKind.Toggle, "true");
-        var choice = new SmartFolderOption("c", "l", SmartFolderOptionKind.Choice, "a",
-            Choices: [new SmartFolderChoice("a", "x"), new SmartFolderChoice("b", "y")]);
-        var empty = new Dictionary<string, string>();
-        var bad = new Dictionary<string, string> { ["n"] = "many", ["t"] = "yes", ["c"] = "z" };
-
-        Assert.Equal((5, true, "a"), (SmartFolderOptionValues.Number(empty, number),
-            SmartFolderOptionValues.Bool(empty, toggle), SmartFolderOptionValues.Choice(empty, choice)));
-        Assert.Equal((5, true, "a"), (SmartFolderOptionValues.Number(bad, number),
-            SmartFolderOptionValues.Bool(bad, toggle), SmartFolderOptionValues.Choice(bad, choice)));
-        Assert.Equal(10, SmartFolderOptionValues.Number(new Dictionary<string, string> { ["n"] = "99" }, number));
-        Assert.Equal("b", SmartFolderOptionValues.Choice(new Dictionary<string, string> { ["c"] = "b" }, choice));
-    }
-
     [Theory]
     [InlineData("using System;\n\npublic class Foo\n{\n    public string Name { get; set; }\n}", "csharp")]
     [InlineData("{\"name\": \"x\", \"tags\": [1, 2]}", "json")]

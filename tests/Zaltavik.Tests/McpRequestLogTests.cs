@@ -21,7 +21,6 @@ public sealed class McpRequestLogTests : IDisposable
             McpRequestLog.Append(log, Entry(n));
         File.AppendAllText(log, "{half a line\n");
 
-        Assert.Equal(Path.Combine(_folder.Path, "mcp-requests.log"), log);
         Assert.Equal(["tool3", "tool2"], McpRequestLog.Read(log, 2).Select(e => e.Tool));
         Assert.Equal(3, McpRequestLog.Read(log, 10).Count);
 

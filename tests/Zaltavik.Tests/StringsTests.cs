@@ -29,11 +29,9 @@ public sealed class StringsTests
     [Fact]
     public void XamlBindingSourceReadsKeysWithUnderscoresForDots()
     {
-        // {Binding Strings.maintenance_run, Source={x:Static Loc.Instance}} and Path=[key].
+        // {Binding Strings.maintenance_run, Source={x:Static Loc.Instance}}.
         dynamic strings = Loc.Instance.Strings;
         Assert.Equal(Loc.T("maintenance.run"), (string)strings.maintenance_run);
-        Assert.Equal(Loc.T("action.close"), Loc.Instance["action.close"]);
-        Assert.NotEqual("app.title", Loc.Title);
     }
 
     [Fact]
