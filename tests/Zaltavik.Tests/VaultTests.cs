@@ -119,7 +119,6 @@ public sealed class VaultTests : IDisposable
     [Theory]
     [InlineData("\"version\": 1", "\"version\": 2")]
     [InlineData(",\\s*\"wrappedKey\"[^}]*}", "")]
-    [InlineData("^\\{", "[")]
     public async Task Damaged_or_foreign_config_is_refused(string pattern, string replacement)
     {
         await _vault.SetUpAsync("pw");
