@@ -33,6 +33,7 @@ public sealed class SettingsTests : IDisposable
         Assert.DoesNotContain("RootFolder", json);
         var reader = new SettingsService(file);
         var back = await reader.LoadAsync();
+        Assert.Same(back, reader.Current);
         Assert.Equal((AppTheme.Dark, "hr", In("w"), MultiInstanceMode.Global),
             (back.Theme, back.Language, back.RootFolder, back.MultiInstanceMode));
         Assert.Equal([AppSettings.LockVaultAction], back.Hotkeys.Keys);
@@ -41,6 +42,7 @@ public sealed class SettingsTests : IDisposable
 
         File.WriteAllText(file, "{ \"Theme\": ");
         Assert.Equal(AppTheme.System, (await service.LoadAsync()).Theme);
+        Assert.Equal(AppTheme.System, service.Current.Theme);
         Assert.True(File.Exists(file + ".bad"));
         Assert.False(File.Exists(file));
     }
