@@ -151,6 +151,36 @@ public partial class App : Application
             monitor.Start();
         }
 
+        _services.GetRequiredService<HotkeyManager>().Pressed += OnHotkeyPressed;
+        // Without a root folder nothing can be read or written, so cancelling the first-run choice
+        // ends the app; the next start asks again.
+        if (await _services.GetRequiredService<RootFolderSetup>().RunAsync() is null)
+        {
+            Shutdown();
+            return;
+        }
+
+        // The saved settings go into the running services (history size, secret clear time, vault
+        // auto-lock, popup) once the root folder is set, and the hotkeys are registered. Hotkey
+        // conflicts are shown in a modal box that blocks the rest of startup until the user
+        // dismisses it.
+        ReportHotkeyProblems(_services.GetRequiredService<SettingsApplier>().Apply(settings.Current));
+
+        // The recycle bins live under the root folder, so they are purged once it is set.
+        // Fire-and-forget: startup does not wait for purging, and IO failures inside it are
+        // swallowed.
+        _ = PurgeRecycleBinsAsync(settings.Current.RecycleBinDays);
+
+        // The index is rebuilt in full before the watcher starts, so watcher events only apply to
+        // an index that is already complete.
+        await _services.GetRequiredService<NoteIndex>().ReloadAsync(CancellationToken.None);
+        _services.GetRequiredService<NotesWatcher>().Start();
+        _services.GetRequiredKeyedService<NotesWatcher>("projects").Start();
+        // Pinned entries are restored into the history from their store files.
+        await _services.GetRequiredService<ClipboardPinService>().LoadAsync();
+
+        // The main-window, popup and command arguments are handled once the root folder, the
+        // index and the pins are loaded, so what they open can read the notes.
         if (e.Args.Any(a => string.Equals(a, OpenMainWindowArgument, StringComparison.Ordinal))
             || e.Args.Any(a => a.StartsWith(CommandArgument, StringComparison.Ordinal))
             || e.Args.Any(a => a.StartsWith(OpenPopupArgument, StringComparison.Ordinal)))
@@ -185,33 +215,6 @@ public partial class App : Application
                 Dispatcher.BeginInvoke(() => RunCommand(tray, value));
             }
         }
-
-        _services.GetRequiredService<HotkeyManager>().Pressed += OnHotkeyPressed;
-        // Without a root folder nothing can be read or written, so cancelling the first-run choice
-        // ends the app; the next start asks again.
-        if (await _services.GetRequiredService<RootFolderSetup>().RunAsync() is null)
-        {
-            Shutdown();
-            return;
-        }
-
-        // The saved settings go into the running services (history size, secret clear time, vault
-        // auto-lock, popup) once the root folder is set, and the hotkeys are registered. Hotkey
-        // conflicts are shown in a modal box that blocks the rest of startup until the user
-        // dismisses it.
-        ReportHotkeyProblems(_services.GetRequiredService<SettingsApplier>().Apply(settings.Current));
-
-        // The recycle bins live under the root folder, so they are purged once it is set.
-        // Fire-and-forget: startup does not wait for purging, and IO failures inside it are
-        // swallowed.
-        _ = PurgeRecycleBinsAsync(settings.Current.RecycleBinDays);
-
-        // The index is rebuilt in full before the watcher starts, so watcher events only apply to
-        // an index that is already complete.
-        await _services.GetRequiredService<NoteIndex>().ReloadAsync(CancellationToken.None);
-        _services.GetRequiredService<NotesWatcher>().Start();
-        // Pinned entries are restored into the history from their store files.
-        await _services.GetRequiredService<ClipboardPinService>().LoadAsync();
 
         StartVaultAutoLock();
         // Queued rather than awaited, so startup finishes before the main window applies settings.
@@ -454,7 +457,7 @@ public partial class App : Application
         services.AddSingleton<AdvancedSearchService>();
         services.AddSingleton<SearchPageViewModel>();
         services.AddSingleton<NotesWatcher>();
-        // This keyed projects watcher is registered but not started in OnStartup.
+        // The projects watcher, started in OnStartup beside the snippets watcher.
         services.AddKeyedSingleton<NotesWatcher>("projects", (sp, _) =>
         {
             var paths = sp.GetRequiredService<RootFolderPaths>();

@@ -190,12 +190,12 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Asks for confirmation, then restores the selected project item to
-    /// an earlier version.
+    /// Asks for confirmation, then restores the project item whose versions the history panel
+    /// lists (on the dashboard, its selected document) to an earlier version.
     /// </summary>
     private async Task RestoreVersionAsync(HistoryVersion version)
     {
-        var item = _viewModel.SelectedItem;
+        var item = _historyPanel?.CurrentItem;
         if (item is null || !item.IsProject)
         {
             return;

@@ -42,7 +42,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     {
         // Rename acts on exactly one item, and a multi-selection does nothing. An unchanged title
         // makes no call.
-        if (SelectedListItems().Count > 1 || SelectedNote() is not { } note) return;
+        if (SelectedListItems() is not [var note] || !IsNoteItem(note)) return;
         var newTitle = Views.InputDialog.Ask(this, Loc.T(note.IsProject ? "main.renameDocument" : "main.renameNote"), Loc.T("main.newNoteTitle"), note.Title);
         if (newTitle is not null && newTitle != note.Title)
             ShowError(await _viewModel.RenameNoteAsync(note, newTitle));

@@ -184,6 +184,10 @@ public sealed partial class MainViewModel : ObservableObject
         var target = nodes.FirstOrDefault(n => n.Key == nodeKey);
         if (target is null) return;
 
+        // Remembered for the target's section first, so the section switch (and its idle retry)
+        // lands on the target and not on the section's last or first folder.
+        _lastNodeKey[SectionOf(target)] = target.Key;
+        if (itemKey is not null) _lastItemKey[SectionOf(target)] = itemKey;
         SelectedSection = SectionOf(target);
         // Expands every ancestor so the target node is visible in the tree.
         foreach (var ancestor in AncestorKeys(nodeKey))

@@ -152,9 +152,13 @@ public sealed partial class MainViewModel : ObservableObject
 			await _projectInfo.SetAsync(path, new ProjectInfo(path, description));
 		}
 
-		// Kind changes use the same path as the properties dialog.
+		// The recycle-bin and history choices, then the kind changes, use the same path as the
+		// properties dialog.
 		if (parent.IsProjectsRoot && kinds is not null)
+		{
+			await _projectInfo.SetFeaturesAsync(path, kinds.RecycleBinEnabled, kinds.HistoryEnabled);
 			await ApplyKindsAsync(path, kinds);
+		}
 
 		// Selects the new folder once the tree has been rebuilt.
 		_pendingSelectKey = NodeKey(parent.IsVaultNode, path, parent.IsProjectsNode);

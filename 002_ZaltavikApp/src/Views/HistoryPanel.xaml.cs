@@ -78,7 +78,7 @@ public partial class HistoryPanel : UserControl
     private string? _previewedId;
 
     /// <summary>The item shown on the workbench.</summary>
-    private MainListItem? CurrentItem => _viewModel.ShowProjectDashboard
+    public MainListItem? CurrentItem => _viewModel.ShowProjectDashboard
         ? _viewModel.Dashboard.SelectedDocument?.Item
         : _viewModel.SelectedItem;
 
