@@ -212,6 +212,7 @@ public sealed partial class QuickPopupViewModel : ObservableObject
             OnPropertyChanged(nameof(ShowResults));
             OnPropertyChanged(nameof(ShowVaultPrompt));
             OnPropertyChanged(nameof(VaultPromptText));
+            OnPropertyChanged(nameof(CanUnlockVault));
             // The selection is dropped because the list's contents change entirely between the
             // locked and unlocked states.
             Refresh(keepSelection: false);
