@@ -108,14 +108,14 @@ public sealed class TrayIconController : INotifier, IDisposable
         menu.Items.Add(new Separator());
         menu.Items.Add(exit);
 
-        // The menu opens on double-click only when no DoubleClickCommand handles it; here
+        // The menu opens on right-click; here
         // double-click opens the main window.
         _icon = new TaskbarIcon
         {
             Icon = LoadIcon(),
             ToolTipText = "Zaltavik",
             ContextMenu = menu,
-            MenuActivation = PopupActivationMode.DoubleClick,
+            MenuActivation = PopupActivationMode.RightClick,
             DoubleClickCommand = new OpenCommand(OpenMainWindow)
         };
     }
