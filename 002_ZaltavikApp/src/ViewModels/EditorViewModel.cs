@@ -1093,6 +1093,8 @@ public sealed partial class EditorViewModel : ObservableObject
         _dirty = false;
         IsReadOnly = false;
         IsNoteOpen = true;
+        IsClipboardOpen = false;
+        SourceText = string.Empty;
         StatusText = string.Empty;
         FieldError = string.Empty;
         NewFieldName = string.Empty;
