@@ -76,6 +76,7 @@ public sealed partial class ProjectDashboardViewModel : ObservableObject
             // Refresh then brings both up to date.
             SelectedProcess = null!;
             _selectedCardKey = null;          // a new project opens cold
+            SelectedDocument = null;
             _expandedTopics.Clear();
         }
 
