@@ -171,7 +171,8 @@ public partial class ProjectPropertiesDialog : FluentWindow
 
         // Starts from a case-insensitive copy of the stored settings, so entries for kinds that
         // are not listed are kept and keys that differ only in case merge.
-        var kinds = new Dictionary<string, ProjectKindSetting>(_initial.Kinds ?? new Dictionary<string, ProjectKindSetting>(), StringComparer.OrdinalIgnoreCase);
+        var kinds = new Dictionary<string, ProjectKindSetting>(StringComparer.OrdinalIgnoreCase);
+        foreach (var pair in _initial.Kinds ?? new Dictionary<string, ProjectKindSetting>()) kinds[pair.Key] = pair.Value;
         for (var i = 0; i < _order.Count; i++)
         {
             var key = DocumentKinds.Key(_order[i]);
