@@ -61,7 +61,7 @@ public sealed class StatusProportionBar : FrameworkElement
         }
 
         // Gaps lie only between segments, e.g. width 100 with 3 parts leaves 96 to share by count.
-        var available = width - Gap * (parts.Count - 1);
+        var available = Math.Max(0.0, width - Gap * (parts.Count - 1));
         var x = 0.0;
         foreach (var part in parts)
         {
