@@ -80,8 +80,8 @@ public static class CompletionApplier
         // An existing ")" is reused instead of adding a second one; either way the caret ends just
         // after the path.
         var closing = caret < text.Length && text[caret] == ')';
-        return Replace(text, context.Start, caret - context.Start,
-            closing ? relativePath : relativePath + ")", relativePath.Length + 1);
+        return Replace(text, context.Start, caret - context.Start + (closing ? 1 : 0),
+            relativePath + ")", relativePath.Length + 1);
     }
 
     /// <summary>
