@@ -107,7 +107,7 @@ public sealed class MarkdownHtmlRenderer
 
     foreach (var autolink in document.Descendants<AutolinkInline>())
     {
-      if (!IsSafeUrl(autolink.Url))
+      if (!IsSafeUrl(autolink.IsEmail ? "mailto:" + autolink.Url : autolink.Url))
       {
         autolink.Url = "#";
       }
