@@ -88,7 +88,8 @@ public static class WorkspaceCatalog
         var full = NormalizePath(path);
         // Paths are compared after full resolution with trailing separators removed, so
         // "C:\Notes\" and "c:\notes" collide.
-        if (others.Any(w => string.Equals(NormalizePath(w.Path), full, StringComparison.OrdinalIgnoreCase)))
+        if (others.Any(w => !string.IsNullOrWhiteSpace(w.Path)
+                            && string.Equals(NormalizePath(w.Path), full, StringComparison.OrdinalIgnoreCase)))
             return WorkspaceError.PathTaken;
 
         return WorkspaceError.None;
