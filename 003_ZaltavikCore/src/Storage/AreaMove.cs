@@ -95,9 +95,15 @@ public sealed class NoteAreaMover
 			rewritten += moved.LinksRewritten;
 			broken.AddRange(moved.BrokenLinkedFrom);
 		}
-		// Deleting recursively also removes the emptied source folders and any files the index did
-		// not list.
-		await sourceFolders.DeleteAsync(source, deleteContents: true, cancellationToken);
+		// The emptied source folders are removed deepest first; a folder that still holds files
+		// the index did not list is kept with them.
+		foreach (var folder in (await sourceFolders.ListAsync(cancellationToken)).Where(f =>
+			f.Equals(source, StringComparison.OrdinalIgnoreCase) || f.StartsWith(source + "/", StringComparison.OrdinalIgnoreCase))
+			.OrderByDescending(f => f.Length))
+		{
+			try { await sourceFolders.DeleteAsync(folder, deleteContents: false, cancellationToken); }
+			catch (IOException) { }
+		}
 		// One document can link to several moved documents, so its title is reported only once.
 		return (target, rewritten, broken.Distinct().ToList());
 	}
