@@ -205,8 +205,11 @@ public sealed class NoteRepository : INoteRepository
         File.Move(tempPath, newPath, overwrite: true);
 
         // The old file is deleted only after the new one is fully in place. When only the case of
-        // the name changed, the file was already overwritten and must not be deleted.
-        if (!newName.Equals(note.FileName, StringComparison.OrdinalIgnoreCase))
+        // the name changed and both names refer to one file, it was already overwritten and must not be deleted.
+        if (!newName.Equals(note.FileName, StringComparison.OrdinalIgnoreCase)
+            || (!newName.Equals(note.FileName, StringComparison.Ordinal)
+                && HasExactFile(folder, note.FileName!)
+                && HasExactFile(folder, newName)))
             File.Delete(oldPath);
 
         note.FileName = newName;
@@ -253,11 +256,16 @@ public sealed class NoteRepository : INoteRepository
         for (var suffix = 1; ; suffix++)
         {
             var candidate = (suffix == 1 ? stem : $"{stem}-{suffix}") + ".md";
-            if (candidate.Equals(currentName, StringComparison.OrdinalIgnoreCase)
-                || !File.Exists(Path.Combine(folder, candidate)))
+            if (candidate.Equals(currentName, StringComparison.Ordinal)
+                || !File.Exists(Path.Combine(folder, candidate))
+                || (candidate.Equals(currentName, StringComparison.OrdinalIgnoreCase) && !HasExactFile(folder, candidate)))
             {
                 return candidate;
             }
         }
     }
+
+    /// <summary>True when the folder holds a file whose name matches exactly, including letter case.</summary>
+    private static bool HasExactFile(string folder, string name) =>
+        Directory.EnumerateFiles(folder).Any(p => string.Equals(Path.GetFileName(p), name, StringComparison.Ordinal));
 }
