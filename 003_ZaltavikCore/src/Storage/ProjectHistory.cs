@@ -461,9 +461,16 @@ public sealed class ProjectHistory
         }
 
         var separator = normalized.IndexOf('/');
-        // Unlike ProjectFolderOf, a path with no separator counts as the folder itself, so "Work"
-        // (a moved folder) maps to "<area>/Work".
-        return Path.Combine(Path.GetFullPath(_areaRootProvider()), separator < 0 ? normalized : normalized[..separator]);
+        var area = Path.GetFullPath(_areaRootProvider());
+        if (separator < 0 && File.Exists(Path.Combine(area, normalized)))
+        {
+            // A top-level document file belongs to no project.
+            return null;
+        }
+
+        // Unlike ProjectFolderOf, a path with no separator that is not a file counts as the folder
+        // itself, so "Work" (a moved folder) maps to "<area>/Work".
+        return Path.Combine(area, separator < 0 ? normalized : normalized[..separator]);
     }
 
     // Ids of the documents a path points at: a note file, or a whole folder.
