@@ -78,8 +78,8 @@ public sealed class ProjectKindService(
             .ToList();
         // The copy uses a case-insensitive comparer, so a key stored with different casing is
         // updated rather than added twice.
-        var kinds = new Dictionary<string, ProjectKindSetting>(
-            info.Kinds ?? new Dictionary<string, ProjectKindSetting>(), StringComparer.OrdinalIgnoreCase);
+        var kinds = new Dictionary<string, ProjectKindSetting>(StringComparer.OrdinalIgnoreCase);
+        foreach (var pair in info.Kinds ?? new Dictionary<string, ProjectKindSetting>()) kinds[pair.Key] = pair.Value;
         for (var i = 0; i < complete.Count; i++)
         {
             var key = DocumentKinds.Key(complete[i]);
@@ -139,11 +139,9 @@ public sealed class ProjectKindService(
     {
         // The whole map is rebuilt from info, so changes written since info was read are
         // overwritten.
-        var kinds = new Dictionary<string, ProjectKindSetting>(
-            info.Kinds ?? new Dictionary<string, ProjectKindSetting>(), StringComparer.OrdinalIgnoreCase)
-        {
-            [DocumentKinds.Key(kind)] = setting
-        };
+        var kinds = new Dictionary<string, ProjectKindSetting>(StringComparer.OrdinalIgnoreCase);
+        foreach (var pair in info.Kinds ?? new Dictionary<string, ProjectKindSetting>()) kinds[pair.Key] = pair.Value;
+        kinds[DocumentKinds.Key(kind)] = setting;
         await projectInfo.WriteAsync(project, info with { Kinds = kinds }, cancellationToken);
     }
 
