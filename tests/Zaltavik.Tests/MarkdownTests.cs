@@ -31,7 +31,7 @@ public sealed class MarkdownTests
     public void Body_NeutralizesUnsafeLinksAndRawHtml()
     {
         var html = new MarkdownHtmlRenderer().RenderBody(
-            "<script>x()</script>\n\n[a](javascript:alert(1)) [b](https://e.com) [c](docs/c.md#top) [d](x.txt) [e][r] [f](other.md)\n\n[r]: data:text/html,x",
+            "<script>x()</script>\n\n[a](javascript:alert(1)) [b](https://e.com) [c](docs/c.md#top) [d](x.txt) [e][r] [f](other.md) <me@e.com>\n\n[r]: data:text/html,x",
             href => new(href == "other.md" ? null : "/s/" + href, href == "other.md" ? "Other" : null));
 
         Assert.DoesNotContain("<script>", html);
@@ -42,6 +42,7 @@ public sealed class MarkdownTests
         Assert.Contains("<a href=\"#\">d</a>", html);
         Assert.Contains("<a href=\"#\">e</a>", html);
         Assert.Contains("<a href=\"#\" class=\"inert\">Other</a>", html);
+        Assert.Contains("<a href=\"mailto:me@e.com\">me@e.com</a>", html);
     }
 
     [Fact]
@@ -143,5 +144,11 @@ public sealed class MarkdownTests
         var table = CompletionApplier.Slash("/table", new(CompletionKind.Slash, 0, "table"), 6, SlashMenu.Filter("table")[0]);
         Assert.Equal(2, table.SelectionStart);
         Assert.DoesNotContain(SlashMenu.CaretMarker, table.Insert);
+
+        // A path completed before an existing ")" in a CRLF note reuses it and leaves the caret after it.
+        const string crlf = "a\r\n[b](do)";
+        var link = CompletionApplier.NoteLink(crlf, new(CompletionKind.NoteLinkPath, 7, "do"), 9,
+            new LinkTarget("X", "docs/x.md"), "a.md");
+        Assert.Equal(("a\r\n[b](docs/x.md)", crlf.Length + 7), (link.ApplyTo(crlf), link.SelectionStart));
     }
 }

@@ -51,6 +51,30 @@ public sealed class NotesTests : IDisposable
         Assert.False(File.Exists(FileOf("work/road-map.md")));
         Assert.Equal("work/plan-2.md", Assert.Single(_index.Notes).Note.RelativePath);
         await Assert.ThrowsAsync<FileNotFoundException>(() => _notes.DeleteAsync("work/road-map.md"));
+
+        // A file name that differs from the new slug only in letter case is replaced, not kept beside it.
+        File.Move(FileOf("work/plan-2.md"), FileOf("work/Idea.md"));
+        await _repository.RenameAsync((await _repository.LoadAsync("work/Idea.md"))!, "Idea");
+        Assert.Equal(["idea.md"], Directory.GetFiles(FileOf("work")).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public async Task FolderMove_ToProjectsCarriesItsNotesAndKeepsFilesTheIndexDidNotList()
+    {
+        await _notes.CreateAsync("work/sub", "Plan", initialContent: "x");
+        await File.WriteAllTextAsync(FileOf("work/sub/sketch.png"), "png");
+        var assignments = new FolderTemplateAssignments(_paths);
+        var projects = AreaPathResolver.ForProjects(_paths);
+        var mover = new NoteAreaMover(_repository, new NoteRepository(projects, _serializer, isProject: true),
+            new NoteFolderService(new AreaPathResolver(_paths), assignments),
+            new NoteFolderService(projects, assignments, "projects"), _index);
+
+        var (target, _, _) = await mover.MoveFolderAsync("work", fromProject: false, "Site");
+
+        Assert.Equal("Site/work", target);
+        Assert.True(File.Exists(Path.Combine(_paths.Projects, "Site", "work", "sub", "plan.md")));
+        Assert.False(File.Exists(FileOf("work/sub/plan.md")));
+        Assert.True(File.Exists(FileOf("work/sub/sketch.png")));
     }
 
     [Fact]

@@ -64,6 +64,8 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal(WorkspaceError.PathNotAbsolute, WorkspaceCatalog.Validate(settings, "New", "rel/x"));
         Assert.Equal(WorkspaceError.NameTaken, WorkspaceCatalog.Validate(settings, " work ", In("x")));
         Assert.Equal(WorkspaceError.PathTaken, WorkspaceCatalog.Validate(settings, "New", In("h") + "/"));
+        settings.Workspaces.Add(new Workspace { Name = "Blank" });
+        Assert.Equal(WorkspaceError.None, WorkspaceCatalog.Validate(settings, "New", In("x")));
         Assert.Equal(WorkspaceError.None, WorkspaceCatalog.Validate(settings, "Work", In("w"), editing: work));
 
         Assert.True(WorkspaceCatalog.Activate(settings, "HOME"));
