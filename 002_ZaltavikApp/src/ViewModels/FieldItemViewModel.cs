@@ -18,7 +18,7 @@ public sealed partial class FieldItemViewModel : ObservableObject
     /// <summary>The field belongs to a vault note — only there can it be secret.</summary>
     public bool InVault { get; }
 
-    /// <summary>Fixed mask string — never derived from the value's length (SPR-013 #4).</summary>
+    /// <summary>Fixed mask string — never derived from the value's length.</summary>
     private const string Mask = "●●●●●●●●";
 
     /// <summary>Shown in lieu of a value the user can't round-trip (complex YAML). Localized once —
@@ -73,7 +73,7 @@ public sealed partial class FieldItemViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsMasked), nameof(IsPlainText), nameof(DisplayValue))] // IsRevealed (XAML trigger)
     private bool _isRevealed;
 
-    /// <summary>Fixed-length mask — never derived from the value's length (SPR-013 #4).</summary>
+    /// <summary>Fixed-length mask — never derived from the value's length.</summary>
     public string MaskText => Value.Length == 0 ? string.Empty : Mask;
 
     /// <summary>
@@ -121,12 +121,12 @@ public sealed partial class FieldItemViewModel : ObservableObject
             FieldKind.Complex => ComplexPlaceholder,
             _ => original?.ToString() ?? string.Empty,
         };
-        // A secret saved empty has nothing to mask — show it plainly so the user can type the value
-        // (SPR-902); once it holds a value the ordinary 10-second auto-hide applies.
+        // A secret saved empty has nothing to mask — show it plainly so the user can type the value;
+        // once it holds a value the ordinary 10-second auto-hide applies.
         if (IsSecret && _value.Length == 0) { Reveal(); }
     }
 
-    /// <summary>10s auto-hide on secret fields (SPR-013 AC4).</summary>
+    /// <summary>10s auto-hide on secret fields.</summary>
     private static readonly TimeSpan RevealDuration = TimeSpan.FromSeconds(10);
     /// <summary>
     /// Created at field initialisation, before the constructor body runs, so the Tick handler and
@@ -187,7 +187,7 @@ public sealed partial class FieldItemViewModel : ObservableObject
 
     /// <summary>Nested (<see cref="FieldKind.Complex"/>) values stay locked: <see cref="ToStoredValue"/>
     /// returns the raw object unchanged, so typing into the box would look like it saved and silently
-    /// discard the edit. `progress` is derived from status, never typed (SPR-376).</summary>
+    /// discard the edit. `progress` is derived from status, never typed.</summary>
     public bool IsEditable => Kind != FieldKind.Complex && !TaskProgress.IsProgressField(Name);
 
     public event EventHandler? Edited;

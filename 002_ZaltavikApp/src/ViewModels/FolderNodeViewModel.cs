@@ -131,7 +131,7 @@ public sealed partial class FolderNodeViewModel : ObservableObject
         _ => (Wpf.Ui.Controls.SymbolRegular)0xE1DF,
     };
 
-    /// <summary>Solid leaf glyphs, FolderPath-only — mirrors the dashboard's action tiles (SPR-484). Project
+    /// <summary>Solid leaf glyphs, FolderPath-only — mirrors the dashboard's action tiles. Project
     /// children cover both kind dialects; the bookmark/sparkles marks tell the project's own folders from
     /// its extra groups (focus tree).</summary>
     public Wpf.Ui.Controls.SymbolRegular Symbol => Kind switch
@@ -199,7 +199,7 @@ public sealed partial class FolderNodeViewModel : ObservableObject
     public bool IsKindFolder { get; init; }
 
     /// <summary>This project's folder carries a history.json: its tree grows a History item at the end —
-    /// beside the kind folders and extra groups, not among them (SPR-560).</summary>
+    /// beside the kind folders and extra groups, not among them.</summary>
     public bool HasHistory { get; init; }
 
     /// <summary>This project is the MCP server's focus.</summary>
@@ -208,8 +208,8 @@ public sealed partial class FolderNodeViewModel : ObservableObject
     public bool IsProjectsRoot => Kind == NodeKind.ProjectsRoot;
 
     /// <summary>Projects is the one notes root without New Folder — its folders are the kinds people add
-    /// Documents through (SPR-875); a wholesale new structure is the bootstrap's/Reorganize's
-    /// job (SPR-890).</summary>
+    /// Documents through; a wholesale new structure is the bootstrap's/Reorganize's
+    /// job.</summary>
     public bool ShowNewFolder => IsNotesNode && !IsProjectsRoot;
 
     /// <summary>A root-level project is for grouping — not a document of its own, no file behind it.</summary>
@@ -219,7 +219,7 @@ public sealed partial class FolderNodeViewModel : ObservableObject
     public string NewItemLabel => Loc.T(IsProjectsNode ? "menu.newDocumentItem" : "menu.newSnippetItem");
     public string NewItemFromClipboardLabel => Loc.T(IsProjectsNode ? "menu.newDocumentFromClipboardItem" : "menu.newSnippetFromClipboardItem");
 
-    /// <summary>MCP focus controls (SPR-621): a plain project offers "Set as MCP focus", the focused one
+    /// <summary>MCP focus controls: a plain project offers "Set as MCP focus", the focused one
     /// "Remove focus".</summary>
     public bool ShowSetFocus => IsProject && !IsMcpFocus;
     /// <summary>
@@ -227,7 +227,7 @@ public sealed partial class FolderNodeViewModel : ObservableObject
     /// </summary>
     public bool ShowRemoveFocus => IsMcpFocus;
 
-    /// <summary>MCP scope controls (SPR-874, SPR-623): the one mark an installation allows, on the focus
+    /// <summary>MCP scope controls: the one mark an installation allows, on the focus
     /// project's own folders — marked with "Remove scope", offered elsewhere with "Set scope".</summary>
     public bool IsMcpScope { get; set; }
     /// <summary>
@@ -257,20 +257,20 @@ public sealed partial class FolderNodeViewModel : ObservableObject
     /// <summary>The Templates root.</summary>
     public bool IsTemplatesRoot => Kind == NodeKind.TemplatesRoot;
 
-    /// <summary>The Clipboard folder: a special folder that holds what you copy (SPR-211).</summary>
+    /// <summary>The Clipboard folder: a special folder that holds what you copy.</summary>
     public bool IsClipboardRoot => Kind == NodeKind.ClipboardRoot;
 
     /// <summary>Whether right-clicking this node opens a context menu at all (Notes, Clipboard or Bin folders).</summary>
     public bool HasContextMenu => IsNotesNode || IsClipboardRoot || IsProjectBin;
 
-    /// <summary>A project's Bin (SPR-264).</summary>
+    /// <summary>A project's Bin.</summary>
     public bool IsProjectBin => Kind == NodeKind.ProjectBin;
 
-    /// <summary>Project node: double-click shows its dashboard (SPR-040 — top of Projects only,
+    /// <summary>Project node: double-click shows its dashboard (top of Projects only,
     /// kind folders and subfolders keep rename/edit).</summary>
     public bool ShowsDashboard => Kind == NodeKind.ProjectsFolder && IsProject;
 
-    /// <summary>Live note count shown beside the folder name (SPR-119). Set by <c>RefreshNoteCounts</c>,
+    /// <summary>Live note count shown beside the folder name. Set by <c>RefreshNoteCounts</c>,
     /// never persisted — a display projection of the loaded VM tree, not a Display model.</summary>
     public int NoteCount { get; set; }
 

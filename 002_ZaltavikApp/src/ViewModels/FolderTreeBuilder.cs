@@ -3,12 +3,12 @@ using Zaltavik.Core.Storage;
 
 namespace Zaltavik.App.ViewModels;
 
-/// <summary>The sidebar tree's folder build, kept Shell-free (R2, AC9, SPR-156): projects a project's
+/// <summary>The sidebar tree's folder build, kept Shell-free: projects a project's
 /// folders as declared kinds instead of generic ones — the shared definition with the MCP server's list
-/// routing (SPR-156).</summary>
+/// routing.</summary>
 internal static class FolderTreeBuilder
 {
-    /// <summary>Document kind a path projects as (SPR-156): under a project node, the first segment after
+    /// <summary>Document kind a path projects as: under a project node, the first segment after
     /// the project folder decides. Shared with the MCP server's list — one definition, not two.</summary>
     internal static DocumentKind? DocumentKindOf(IReadOnlyDictionary<string, ProjectInfo>? projectInfos, string path)
     {
@@ -21,7 +21,7 @@ internal static class FolderTreeBuilder
         return ProjectKinds.KindOf(info, path[(slash + 1)..]);
     }
 
-    /// <summary>Kind-folder header: the project's own label for the kind (localized fallback) — SPR-156 R5.0.</summary>
+    /// <summary>Kind-folder header: the project's own label for the kind (localized fallback).</summary>
     internal static string KindLabel(IReadOnlyDictionary<string, ProjectInfo> projectInfos, string path, DocumentKind kind, string folderName)
     {
         // Requires the path to contain a slash and its project to be in the dictionary; AddFolders
@@ -30,7 +30,7 @@ internal static class FolderTreeBuilder
         return string.IsNullOrWhiteSpace(label) ? Loc.T(DocumentKinds.LabelKey(kind)) : label;
     }
 
-    /// <summary>Order kind children by the project's declared order (SPR-156 D2.3: label edits don't reposition) —
+    /// <summary>Order kind children by the project's declared order (label edits don't reposition) —
     /// extra out groups keep the scan's alphabetical position.</summary>
     internal static void OrderKindFolders(FolderNodeViewModel projectNode, IReadOnlyDictionary<string, ProjectInfo> projectInfos, string project)
     {
@@ -45,13 +45,13 @@ internal static class FolderTreeBuilder
             projectNode.Children.Move(projectNode.Children.IndexOf(kindFolders[slot]), slot);
     }
 
-    /// <summary>Vault node header: name plus locked note count (AC15).</summary>
+    /// <summary>Vault node header: name plus locked note count.</summary>
     internal static string VaultHeader(bool unlocked, int lockedNoteCount) =>
         unlocked || lockedNoteCount <= 0 ? Loc.T("common.vault") : $"{Loc.T("common.vault")} ({lockedNoteCount})";
 
-    /// <summary>Turns relative folder paths into tree nodes (SPR-093): extra top-level roots above, subfolders nested under their parent. A path's first segment
-    /// under Projects is a project, not a kind — <paramref name="projectInfos"/> resolves it (R5.0). <paramref name="inFocusTree"/> marks every path as one of
-    /// the MCP focus project's extra groups (VM-side composition, SPR-691) — already-foreign paths pass through unchanged.</summary>
+    /// <summary>Turns relative folder paths into tree nodes: extra top-level roots above, subfolders nested under their parent. A path's first segment
+    /// under Projects is a project, not a kind — <paramref name="projectInfos"/> resolves it. <paramref name="inFocusTree"/> marks every path as one of
+    /// the MCP focus project's extra groups (VM-side composition) — already-foreign paths pass through unchanged.</summary>
     internal static void AddFolders(FolderNodeViewModel root, NodeKind kind, IEnumerable<(string Path, string Suffix)> paths, string focusedProject = "", bool inFocusTree = false, IReadOnlyDictionary<string, ProjectInfo>? projectInfos = null)
     {
         // Case-insensitive lookup, so a child path finds its parent even when the letter case

@@ -93,7 +93,7 @@ public partial class ItemDialog : Wpf.Ui.Controls.FluentWindow
         // Fields first when creating; the picker first on the move/link flows, so the
         // arrow keys navigate rather than typing into the filter. The move dialog opens
         // modal over the folder picker (which owns the parent); activating the dialog
-        // itself on load keeps it visibly in front of that parent (issue #200).
+        // itself on load keeps it visibly in front of that parent.
         Loaded += (_, _) =>
         {
             Activate();
