@@ -55,7 +55,7 @@ public sealed class StringsTests
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "Zaltavik.sln"))) root = root.Parent!;
-        var files = new[] { "001_ZaltavikMcp", "002_ZaltavikApp", "003_ZaltavikCore" }
+        var files = new[] { "Zaltavik.Mcp", "Zaltavik.App", "Zaltavik.Core" }
             .SelectMany(part => Directory.EnumerateFiles(Path.Combine(root.FullName, part), "*.*", SearchOption.AllDirectories))
             .Where(f => f.EndsWith(".cs") || f.EndsWith(".xaml"))
             .Where(f => !f.Split(Path.DirectorySeparatorChar).Any(d => d is "bin" or "obj"))

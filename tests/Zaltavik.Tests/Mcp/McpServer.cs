@@ -33,7 +33,7 @@ public abstract class McpServer : IAsyncLifetime
         WriteSettings();
         // The server's own bin folder, in the configuration these tests were built in.
         var bin = AppContext.BaseDirectory;
-        var server = Path.Combine(bin, "../../../../..", "001_ZaltavikMcp", "bin", new DirectoryInfo(bin).Parent!.Name, "net10.0", "zaltavik-mcp.dll");
+        var server = Path.Combine(bin, "../../../../..", "Zaltavik.Mcp", "bin", new DirectoryInfo(bin).Parent!.Name, "net10.0", "zaltavik-mcp.dll");
         List<string> arguments = [Path.GetFullPath(server), "--settings", SettingsPath];
         if (RootOnCommandLine)
             arguments.AddRange(["--root", Root]);
