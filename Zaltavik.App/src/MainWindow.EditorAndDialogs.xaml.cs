@@ -36,7 +36,6 @@ using MessageBox = System.Windows.MessageBox;
 using Orientation = System.Windows.Controls.Orientation;
 using StackPanel = System.Windows.Controls.StackPanel;
 using TextBlock = System.Windows.Controls.TextBlock;
-using TextBox = ICSharpCode.AvalonEdit.TextEditor;
 using TreeViewItem = System.Windows.Controls.TreeViewItem;
 using UiButton = Wpf.Ui.Controls.Button;
 

@@ -198,7 +198,7 @@ public sealed partial class FolderNodeViewModel : ObservableObject
     /// Disambiguates a project legitimately named like a kind (specifications, templates, …).</summary>
     public bool IsKindFolder { get; init; }
 
-    /// <summary>This project's folder carries a history.json: its tree grows a History item at the end —
+    /// <summary>This project keeps a version history (history is on in its .project.json): its tree grows a History item at the end —
     /// beside the kind folders and extra groups, not among them.</summary>
     public bool HasHistory { get; init; }
 

@@ -3,7 +3,7 @@ using System.Text;
 namespace Zaltavik.Core.Storage;
 
 /// <summary>
-/// Writes the user's kind toggles and folder names to project.yaml, and creates the
+/// Writes the user's kind toggles and folder names to .project.json, and creates the
 /// folders and templates those toggles stand for. Toggling a kind off keeps its files:
 /// this builds and deletes folders, never the documents inside them.
 /// </summary>
@@ -98,7 +98,7 @@ public sealed class ProjectKindService(
     {
         var info = await projectInfo.GetAsync(project, cancellationToken);
         var setting = ProjectKinds.SettingOf(info, kind);
-        // A kind that is already off or never recorded leaves project.yaml and the disk untouched.
+        // A kind that is already off or never recorded leaves .project.json and the disk untouched.
         if (setting is null || !setting.Enabled)
             return;
         // The setting was just checked as enabled, so EnabledFolder cannot return null here.
@@ -120,7 +120,7 @@ public sealed class ProjectKindService(
     }
 
     /// <summary>
-    /// Enabled kinds whose folder is gone — the project as project.yaml describes it does
+    /// Enabled kinds whose folder is gone — the project as .project.json describes it does
     /// not match the disk.
     /// </summary>
     public async Task<IReadOnlyList<DocumentKind>> MissingFoldersAsync(

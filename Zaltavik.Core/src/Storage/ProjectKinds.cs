@@ -1,13 +1,13 @@
 namespace Zaltavik.Core.Storage;
 
 /// <summary>
-/// Reads a project's toggles out of project.yaml: which kinds are on, where each one
+/// Reads a project's toggles out of .project.json: which kinds are on, where each one
 /// lives, and in what order. Pure data in, pure data out — no I/O. Toggling files
 /// themselves is ProjectKindService's job.
 /// </summary>
 public static class ProjectKinds
 {
-    /// <summary>The user's setting for one kind, or null if project.yaml never named it.</summary>
+    /// <summary>The user's setting for one kind, or null if .project.json never named it.</summary>
     public static ProjectKindSetting? SettingOf(ProjectInfo? info, DocumentKind kind) =>
         info?.Kinds is not null && info.Kinds.TryGetValue(DocumentKinds.Key(kind), out var setting)
             ? setting
@@ -31,7 +31,7 @@ public static class ProjectKinds
 
     /// <summary>
     /// Where a kind stands in the user's order. An unset Order collapses to the kind's
-    /// built-in position, so project.yaml only has to record actual changes.
+    /// built-in position, so .project.json only has to record actual changes.
     /// </summary>
     public static int PositionOf(ProjectInfo info, DocumentKind kind) =>
         SettingOf(info, kind)?.Order ?? DocumentKinds.DefaultIndex(kind);
@@ -76,7 +76,7 @@ public static class ProjectKinds
     }
 
     /// <summary>
-    /// project.yaml with one folder renamed, left untouched when no kind used it (including
+    /// .project.json with one folder renamed, left untouched when no kind used it (including
     /// the fallback case, where a kind with no recorded folder depends on its default).
     /// </summary>
     public static ProjectInfo WithRenamedFolder(ProjectInfo info, string oldFolder, string newFolder)
