@@ -24,7 +24,7 @@ public sealed class CryptoService
     private const int HeaderSize = 4 /* magic */ + NonceSize + TagSize;
 
     /// <summary>
-    /// Hard caps when reading the KDF parameters from <c>vault.json</c>, so a tampered file cannot
+    /// Hard caps when reading the KDF parameters from <c>.vault.json</c>, so a tampered file cannot
     /// turn into an out-of-memory in Argon2. 1 GiB is far above the default of 64 MiB.
     /// </summary>
     private const int MaxMemoryKb = 1048576;
