@@ -73,8 +73,9 @@ public sealed class NoteAreaMover
 		if ((await targetFolders.ListAsync(cancellationToken)).Any(f => f.Equals(target, StringComparison.OrdinalIgnoreCase)))
 			throw new IOException($"The folder '{target}' already exists in the other area.");
 		// An empty subtree would not exist on the other side after the documents moved.
-		foreach (var folder in (await sourceFolders.ListAsync(cancellationToken)).Where(f =>
-			f.Equals(source, StringComparison.OrdinalIgnoreCase) || f.StartsWith(source + "/", StringComparison.OrdinalIgnoreCase)))
+		var subtree = (await sourceFolders.ListAsync(cancellationToken)).Where(f =>
+			f.Equals(source, StringComparison.OrdinalIgnoreCase) || f.StartsWith(source + "/", StringComparison.OrdinalIgnoreCase)).ToList();
+		foreach (var folder in subtree)
 			await targetFolders.EnsureAsync(target + folder[source.Length..], cancellationToken);
 		// The document list is taken from the index up front, because every MoveAsync below
 		// removes its original from the index while the loop runs.
@@ -97,9 +98,7 @@ public sealed class NoteAreaMover
 		}
 		// The emptied source folders are removed deepest first; a folder that still holds files
 		// the index did not list is kept with them.
-		foreach (var folder in (await sourceFolders.ListAsync(cancellationToken)).Where(f =>
-			f.Equals(source, StringComparison.OrdinalIgnoreCase) || f.StartsWith(source + "/", StringComparison.OrdinalIgnoreCase))
-			.OrderByDescending(f => f.Length))
+		foreach (var folder in subtree.OrderByDescending(f => f.Length))
 		{
 			try { await sourceFolders.DeleteAsync(folder, deleteContents: false, cancellationToken); }
 			catch (IOException) { }
