@@ -43,7 +43,11 @@ public sealed class VaultTests : IDisposable
     [Fact]
     public async Task Note_is_stored_encrypted_and_survives_lock_and_password_change()
     {
-        await _vault.SetUpAsync("first");
+        // A StateChanged handler that throws during set-up must not wipe the key the vault now holds.
+        EventHandler failing = (_, _) => throw new InvalidOperationException("handler");
+        _vault.StateChanged += failing;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _vault.SetUpAsync("first"));
+        _vault.StateChanged -= failing;
         var created = await _notes.CreateAsync("work", "Bank", null, "PIN 4711");
 
         var file = Path.Combine(_paths.Vault, "work", created.FileName!);

@@ -52,7 +52,6 @@ public sealed class VaultService : IVaultService, IDisposable
             // not set up.
             Directory.CreateDirectory(_paths.Vault);
             await WriteConfigAsync(created.Config, cancellationToken);
-            Unlocked(created.VaultKey);
         }
         catch
         {
@@ -60,6 +59,10 @@ public sealed class VaultService : IVaultService, IDisposable
             CryptographicOperations.ZeroMemory(created.VaultKey);
             throw;
         }
+
+        // Outside the try, so a StateChanged handler that throws cannot wipe the key now held as
+        // the live key.
+        Unlocked(created.VaultKey);
     }
 
     public async Task UnlockAsync(string password, CancellationToken cancellationToken = default)
