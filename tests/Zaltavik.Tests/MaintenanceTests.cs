@@ -99,4 +99,23 @@ public sealed class MaintenanceTests : IDisposable
         await _history.RestoreAsync(_repository, "P/notes/doc.md", versions[2]);
         Assert.Equal("first", (await _repository.LoadAsync("P/notes/doc.md"))!.Content);
     }
+
+    [Fact]
+    public async Task ProjectFeatures_KeepTheRestOfTheFileAndLeaveAnUnreadableOneAlone()
+    {
+        var paths = new RootFolderPaths();
+        paths.Set(_root.Path);
+        var projects = new ProjectInfoService(paths);
+        var file = _root.Write("projects/P/.project.json",
+            "{\"name\":\"P\",\"description\":\"Plans\",\"kinds\":{\"tasks\":{\"enabled\":true}},\"owner\":\"me\"}");
+        await projects.SetFeaturesAsync("P", false, null);
+        var info = await projects.GetAsync("P");
+        Assert.Equal(("Plans", false, true, true), (info.Description, info.RecycleBinEnabled, info.Kinds!.ContainsKey("tasks"), info.Extra!.ContainsKey("owner")));
+
+        // A file that cannot be read is not written over with a fresh record.
+        File.WriteAllText(file, "{\"name\":\"P\",");
+        await Assert.ThrowsAsync<IOException>(() => projects.SetFeaturesAsync("P", true, null));
+        await Assert.ThrowsAsync<IOException>(() => projects.SetAsync("P", new ProjectInfo("P", "New")));
+        Assert.Equal("{\"name\":\"P\",", File.ReadAllText(file));
+    }
 }

@@ -27,7 +27,7 @@ public sealed class ProjectInfoService
         var folder = FolderOf(project);
         // The current file is read first so the switches, kinds and unknown keys carried in Extra
         // survive the update.
-        var current = await ProjectInfoFile.ReadAsync(folder, cancellationToken) ?? new ProjectInfo(info.Name);
+        var current = await ProjectInfoFile.ReadAsync(folder, cancellationToken) ?? NewWhereNoFile(folder, info.Name);
         var next = current with
         {
             Name = info.Name.Trim(),
@@ -49,7 +49,7 @@ public sealed class ProjectInfoService
         CancellationToken cancellationToken = default)
     {
         var folder = FolderOf(project);
-        var current = await ProjectInfoFile.ReadAsync(folder, cancellationToken) ?? new ProjectInfo(project);
+        var current = await ProjectInfoFile.ReadAsync(folder, cancellationToken) ?? NewWhereNoFile(folder, project);
         var next = current with
         {
             RecycleBin = recycleBin ?? current.RecycleBin,
@@ -57,6 +57,13 @@ public sealed class ProjectInfoService
         };
         await ProjectInfoFile.WriteAsync(folder, next, cancellationToken);
     }
+
+    // Only a missing file gets a fresh record: one that is there but cannot be read (locked for a
+    // moment, or damaged) is refused, so its description, kinds and unknown keys are not written over.
+    private static ProjectInfo NewWhereNoFile(string folder, string name) =>
+        File.Exists(Path.Combine(folder, ProjectInfoFile.FileName))
+            ? throw new IOException($"The {ProjectInfoFile.FileName} of '{name}' cannot be read, so it was left as it is.")
+            : new ProjectInfo(name);
 
     /// <summary>Counts the useful content of the project folder (excluding the hidden paths).</summary>
     public ProjectContents CountContents(string project)
