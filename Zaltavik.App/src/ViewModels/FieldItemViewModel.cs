@@ -45,10 +45,11 @@ public sealed partial class FieldItemViewModel : ObservableObject
     {
         // Assigned before the secrecy checks below, because IsSecret reads Definition.Type and
         // must see the new entry.
+        var wasSecret = IsSecret;
         Definition = definition;
         if (!IsSecret) { Hide(); }             // a field that stopped being secret must not stay revealed
         OnPropertyChanged(string.Empty);       // every binding may read through Definition
-        if (IsSecret) { Reveal(); }            // …nor hidden when it became secret — it may already have a value
+        if (IsSecret && !wasSecret) { Reveal(); } // …nor hidden when it just became secret; a secret one stays as it was
     }
 
     /// <summary>The single source of truth for secrecy — a plain-text vault field of the Secret type.</summary>
